@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using System.Threading;
-using Valvinex.Util;
 using Valvinex.Imaging;
 
 namespace Valvinex.Imager

@@ -2,7 +2,6 @@ namespace Valvinex.Imager {
     using System;
     using System.Windows.Forms;
     using Valvinex.Imaging;
-    using Win32;
 
     /// <summary>
     /// Replays a list of image files as frames, as if they came from a camera.

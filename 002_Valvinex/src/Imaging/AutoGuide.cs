@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using Valvinex.ScopeConnect;
 using Valvinex.Imager;
 
-using DigitalSkyImaging.Images;
 using DigitalSkyImaging;
 
 namespace Valvinex.Imaging

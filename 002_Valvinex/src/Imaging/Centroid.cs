@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 
 using Valvinex.Imager;
 
-using DigitalSkyImaging.Images;
 using DigitalSkyImaging;
 
 namespace Valvinex.Imaging
@@ -102,7 +101,7 @@ namespace Valvinex.Imaging
             }
             lastCheckSum = checkSum;
 
-            int maxVal = image.MaxIntensity;
+            int maxVal = (int)image.MaxIntensity;
 
             lastImage = image;
             lastROI = roi;

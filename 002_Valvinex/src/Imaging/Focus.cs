@@ -46,6 +46,42 @@ namespace Valvinex.Imaging {
 		}
 
 
+		/// <summary>
+		/// Stores the frame's sharpness, the mean squared difference of neighbouring pixels over
+		/// the region or the whole image, so a sharper frame gives a higher value.
+		/// </summary>
+		public unsafe void ProcessImage(ref ValvinexImage image, ROI roi) {
+			if (image == null) {
+				return;
+			}
+			lastImage = image;
+			int xMin = 0, yMin = 0, xMax = image.Width, yMax = image.Height;
+			if (roi != null) {
+				xMin = System.Math.Max(roi.XMin, 0);
+				yMin = System.Math.Max(roi.YMin, 0);
+				xMax = System.Math.Min(roi.XMax, image.Width);
+				yMax = System.Math.Min(roi.YMax, image.Height);
+			}
+			double* data = (double*)image.ImageData.ToPointer();
+			double sum = 0;
+			int n = 0;
+			for (int y = yMin; y < yMax - 1; y++) {
+				for (int x = xMin; x < xMax - 1; x++) {
+					int i = x + y * image.Pitch;
+					double dx = data[i + 1] - data[i];
+					double dy = data[i + image.Pitch] - data[i];
+					sum += dx * dx + dy * dy;
+					n++;
+				}
+			}
+			dT[dTi] = n > 0 ? sum / n : 0;
+			dTi++;
+			if (dTi == rAvgCnt) {
+				dTi = 0;
+				rdDone = true;
+			}
+		}
+
 		public double AvgFocusValue {
 			get {
 				double retVal = 0;

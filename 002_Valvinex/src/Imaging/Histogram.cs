@@ -70,6 +70,49 @@ namespace Valvinex.Imaging {
             return 0;
         }
 
+        /// <summary>
+        /// Counts the luminance values 0..MaxIntensity of the image, or of the region when one is
+        /// given, and notes the occupied range and the highest count.
+        /// </summary>
+        public unsafe void ProcessImage(ref ValvinexImage image, ROI roi) {
+            lastImage = image;
+            lastRoi = roi;
+            stdDevDone = false;
+            int top = (int) image.MaxIntensity;
+            monoTable = new int[top + 1];
+            int xMin = 0, yMin = 0, xMax = image.Width, yMax = image.Height;
+            if (roi != null) {
+                xMin = Math.Max(roi.XMin, 0);
+                yMin = Math.Max(roi.YMin, 0);
+                xMax = Math.Min(roi.XMax, image.Width);
+                yMax = Math.Min(roi.YMax, image.Height);
+            }
+            double* data = (double*) image.ImageData.ToPointer();
+            for (int y = yMin; y < yMax; y++) {
+                for (int x = xMin; x < xMax; x++) {
+                    int v = (int) data[x + y*image.Pitch];
+                    monoTable[v < 0 ? 0 : (v > top ? top : v)]++;
+                }
+            }
+            maxSlotValue = 0;
+            minMonoTableValue = -1;
+            maxMonoTableValue = 0;
+            for (int i = 0; i <= top; i++) {
+                if (monoTable[i] != 0) {
+                    if (minMonoTableValue < 0) {
+                        minMonoTableValue = i;
+                    }
+                    maxMonoTableValue = i;
+                    if (monoTable[i] > maxSlotValue) {
+                        maxSlotValue = monoTable[i];
+                    }
+                }
+            }
+            if (minMonoTableValue < 0) {
+                minMonoTableValue = 0;
+            }
+        }
+
         public double StdDev {
             get {
                 if (stdDevDone) {

@@ -1,5 +1,4 @@
 using System;
-using ccs;
 
 namespace Valvinex.Imaging
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using IImagerInterface;
 using System.Runtime.InteropServices;
 using System.Drawing.Imaging;
 using System.Resources;
@@ -411,6 +410,7 @@ namespace Valvinex.Imaging
 
         public bool Open(String fileName)
         {
+            fileName = fileName.Replace('\\', Path.DirectorySeparatorChar);
             bmpValid = false;
             // The extension test is case-sensitive; any other extension goes through
             // System.Drawing.
@@ -926,6 +926,7 @@ namespace Valvinex.Imaging
 		}
 		public int SaveToFile(String fileName, FileType type, bool color)
 		{
+			fileName = fileName.Replace('\\', Path.DirectorySeparatorChar);
 			switch (type)
 			{
 				// Saves without compression; when no TIFF encoder exists, 1 is returned after a
@@ -1046,6 +1047,7 @@ namespace Valvinex.Imaging
         /// <returns>0 on sucess, else error</returns>
         unsafe int saveFitsImage(String fileName, bool color, int plain, Csfitsio.fitsBitpix bitPix)
         {
+            fileName = fileName.Replace('\\', Path.DirectorySeparatorChar);
 			// refresh the observation time for single frames or when it was never set
 			if (theStats.numStacked == 1 || obsTime.Year < 2000)
 				obsTime = System.DateTime.UtcNow;
@@ -1227,7 +1229,7 @@ namespace Valvinex.Imaging
                 TmpFits.CallFitsReadImg(Csfitsio.fitsDataType.TDOUBLE, 1 + (num << 1), num, tmpBlue);
 
                 if (n > 3)		// a fourth plane holds the luminance
-                    TmpFits.CallFitsReadImg(Csfitsio.fitsDataType.TDOUBLE, num * 3, num, tmpData);
+                    TmpFits.CallFitsReadImg(Csfitsio.fitsDataType.TDOUBLE, 1 + num * 3, num, tmpData);
                 else
                     math(mathType.Comb, 0);						// compute it;
             }
