@@ -68,8 +68,8 @@ namespace Valvinex.Imaging
 		{
 			if( image != null )
 			{
-				// Pixels are read as 16-bit values in rows of image.Pitch elements.
-				UInt16* pPixel = (UInt16*)((IntPtr)image.ImageData).ToPointer();
+				// Pixels are read from the doubles as whole numbers, in rows of image.Pitch elements.
+				double* pPixel = (double*)((IntPtr)image.ImageData).ToPointer();
 
 				double total = 0.0;
 			
@@ -94,7 +94,7 @@ namespace Valvinex.Imaging
 						// them, so the check never removes a pixel here.
 						if( roi == null || roi.IsWithin(x,y) )
 						{
-							value = pPixel[x+yPitch];
+							value = (UInt32)pPixel[x+yPitch];
 							if( value > maxValue )
 								maxValue = (int)value;
 							if( value < minValue )
@@ -117,11 +117,11 @@ namespace Valvinex.Imaging
 							// values while the deviation uses swapped ones.
 							if( image.ByteSwap == true )
 							{
-								value = (UInt32)((pPixel[x+yPitch] & 0xFF) << 8 | ((pPixel[x+yPitch] & 0xFF00) >> 8));
+								value = (UInt32)((((UInt16)pPixel[x+yPitch]) & 0xFF) << 8 | ((((UInt16)pPixel[x+yPitch]) & 0xFF00) >> 8));
 								
 							}
 							else
-								value = pPixel[x+yPitch];
+								value = (UInt32)pPixel[x+yPitch];
 							totalSum +=Math.Pow(value - total,2);
 						}
 					}
