@@ -512,7 +512,6 @@ namespace LANRITOR
 			// 
 			// MainForm
 			// 
-			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.ClientSize = new System.Drawing.Size(1008, 600);
 			this.Controls.Add(this.objectTextBox);
 			this.Controls.Add(this.objectLabel);
@@ -762,6 +761,7 @@ namespace LANRITOR
 				return;
 			imageManager.dispProcRemove(histogramDisplay);
 			imageManager.dispProcAdd(histogramDisplay, images.SelectedTab.Name);
+			BeginInvoke(new MethodInvoker(images.SelectedTab.Refresh));
 		}
 		#endregion
 
