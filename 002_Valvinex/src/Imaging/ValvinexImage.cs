@@ -1210,8 +1210,8 @@ namespace Valvinex.Imaging
             double* tmpGreen = null;
             double* tmpBlue = null;
             double* tmpData = (double*)ImageData.ToPointer();
-            // Only a three-axis file with at least three planes turns on colour; a two-axis file
-            // is read into the luminance buffer.
+            // Only a three-axis file with at least three planes turns on colour; any other file
+            // turns it off and is read into the luminance buffer.
             if (naXis == 3 && n >= 3)	// color
             {
                 IsColor = true;
@@ -1219,6 +1219,8 @@ namespace Valvinex.Imaging
                 tmpGreen = (double*)ImageDataGreen.ToPointer();
                 tmpBlue = (double*)ImageDataBlue.ToPointer();
             }
+            else
+                IsColor = false;
             int num = width * height;
             if (IsColor)
             {
