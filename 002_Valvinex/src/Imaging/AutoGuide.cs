@@ -89,6 +89,14 @@ namespace Valvinex.Imaging
         private bool upsidedown;
 
 
+        public AutoGuide()
+        {
+            userSettings = new UserSettings();
+            serPortNum = userSettings.Com;
+            fl = userSettings.FocalLeng;
+            MaxCorTime = 9000;
+            corrGain = 1;
+        }
 
         public Autostar TheScope
         {
@@ -653,8 +661,7 @@ namespace Valvinex.Imaging
         }
 
         /// <summary>
-        /// Full-circle angle of a vector, 0 to 2π, counter-clockwise from +X. A zero X gives π/2
-        /// even when Y is negative, and (0,0) also gives π/2.
+        /// Full-circle angle of a vector, 0 to 2π, counter-clockwise from +X; (0,0) gives π/2.
         /// </summary>
         private double DifXYtoAngle(double difX, double difY)
         {
@@ -681,7 +688,7 @@ namespace Valvinex.Imaging
             {
                 angle = Math.PI + angle;
             }
-            else if (difX > 0 && difY < 0)
+            else if (difX >= 0 && difY < 0)
             {
                 angle = 2 * Math.PI - angle;
             }

@@ -1,0 +1,105 @@
+using System;
+using System.Windows.Forms;
+using Valvinex.Controls;
+using Valvinex.Imaging;
+using Xunit;
+
+namespace Valvinex.Tests
+{
+	public class ControlsTests
+	{
+		// A 16x16 frame whose values run 50..150.
+		static unsafe ValvinexImage ramp(out double avg, out double sd)
+		{
+			ValvinexImage im = new ValvinexImage(16, 16, 16);
+			double* d = (double*)im.ImageData.ToPointer();
+			avg = sd = 0;
+			for (int i = 0; i < 256; i++)
+				avg += d[i] = 50 + i % 101;
+			avg /= 256;
+			for (int i = 0; i < 256; i++)
+				sd += (d[i] - avg) * (d[i] - avg);
+			sd = Math.Sqrt(sd / 256);
+			return im;
+		}
+
+		[Fact]
+		public void HistogramDisplayAutoContrastPresets()
+		{
+			HistogramDisplay hd = new HistogramDisplay();
+			int redisplays = 0;
+			double avg, sd;
+			ValvinexImage im = ramp(out avg, out sd);
+			hd.OnRedisplay += delegate(object s, ImageEventArgs e) { Assert.Same(im, e.theImage); redisplays++; };
+			hd.ProcessImage(ref im, null);
+			Assert.Equal(50, im.LoStretch);
+			Assert.Equal(150, im.HiStretch);
+			((NumericUpDown)hd.Controls["autoStretchUpDown"]).Value = 4;
+			Assert.Equal((int)(avg - sd), im.LoStretch);
+			Assert.Equal((int)(avg + sd), im.HiStretch);
+			Assert.True(redisplays > 0);
+		}
+
+		[Fact]
+		public void HistogramDisplayManualLimitsAndGamma()
+		{
+			HistogramDisplay hd = new HistogramDisplay();
+			int redisplays = 0;
+			double avg, sd;
+			ValvinexImage im = ramp(out avg, out sd);
+			hd.OnRedisplay += delegate(object s, ImageEventArgs e) { redisplays++; };
+			hd.ProcessImage(ref im, null);
+			((NumericUpDown)hd.Controls["Maximum"]).Value = 120;
+			Assert.Equal(120, im.HiStretch);
+			Assert.True(redisplays > 0);
+			redisplays = 0;
+			((NumericUpDown)hd.Controls["Minimum"]).Value = 60;
+			Assert.Equal(60, im.LoStretch);
+			Assert.True(redisplays > 0);
+			redisplays = 0;
+			hd.Gamma = 2.0;
+			Assert.Equal(2.0, im.Gamma, 6);
+			Assert.True(redisplays > 0);
+		}
+
+		[Fact]
+		public void IntUpDownStaysInRange()
+		{
+			IntUpDown u = new IntUpDown();
+			u.min = 0;
+			u.max = 2;
+			int moves = 0;
+			u.OnValueChanged += delegate { moves++; };
+			u.Value = 5;
+			Assert.Equal(0, u.Value);
+			u.Value = 2;
+			u.UpButton();
+			Assert.Equal(2, u.Value);
+			Assert.Equal(0, moves);
+			for (int i = 0; i < 3; i++)
+				u.DownButton();
+			Assert.Equal(0, u.Value);
+			Assert.Equal("0", u.Text);
+			Assert.Equal(2, moves);
+		}
+
+		class ClickableIndicator : IndicatorButton
+		{
+			public void Press()
+			{
+				OnClick(EventArgs.Empty);
+			}
+		}
+
+		[Fact]
+		public void IndicatorButtonToggles()
+		{
+			ClickableIndicator b = new ClickableIndicator();
+			Assert.Equal(Appearance.Button, b.Appearance);
+			b.Press();
+			Assert.True(b.Checked);
+			b.Press();
+			Assert.False(b.Checked);
+		}
+	}
+}
