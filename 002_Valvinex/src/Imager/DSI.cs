@@ -818,7 +818,7 @@ namespace Valvinex.Imager
                         }
                         ValvinexImage nextImage = strchImg;
                         nextImage.MaxIntensity = (double)65535.0;
-                        nextImage.ConvFromDSI(pImageArray,pLineArray,rows,cols,nChPix,nChPLn,isColor);
+                        nextImage.ConvFromDSI(pImageArray,pLineArray,cols,rows,hOffset,vOffset,isColor);
                         nextImage.theStats.Exposure = exposureTime;
                         nextImage.theStats.numStacked = 1;
                         if (isColor)
