@@ -766,12 +766,13 @@ namespace Valvinex.Imaging
                     tmpBlue = (double*)imageDataBlue.ToPointer();
                 }
                 // The bitmap is recreated only when the size changes; otherwise the existing one
-                // is overwritten in place.
+                // is overwritten in place. It holds 32 bits a pixel, as libgdiplus draws a 24-bit
+                // bitmap transparent; its rows are still written as 24-bit through LockBits.
                 if (theBitmap == null || theBitmap.Width != width || theBitmap.Height != Height)
                 {
                     if (theBitmap != null)
                         theBitmap.Dispose();
-                    theBitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+                    theBitmap = new Bitmap(width, height, PixelFormat.Format32bppRgb);
                 }
                 // Rows are addressed as width * 3 bytes instead of bitmapData.Stride, which
                 // matches only while width is a multiple of 4.

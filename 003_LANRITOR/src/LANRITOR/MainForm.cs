@@ -477,9 +477,9 @@ namespace LANRITOR
 			this.totalLabel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
 			this.totalLabel.Location = new System.Drawing.Point(904, 168);
 			this.totalLabel.Name = "totalLabel";
-			this.totalLabel.Size = new System.Drawing.Size(96, 16);
+			this.totalLabel.Size = new System.Drawing.Size(104, 16);
 			this.totalLabel.TabIndex = 12;
-			this.totalLabel.Text = "Total min (0 no end)";
+			this.totalLabel.Text = "Total min (0: no end)";
 			// 
 			// totalUpDown
 			// 
@@ -761,7 +761,6 @@ namespace LANRITOR
 				return;
 			imageManager.dispProcRemove(histogramDisplay);
 			imageManager.dispProcAdd(histogramDisplay, images.SelectedTab.Name);
-			BeginInvoke(new MethodInvoker(images.SelectedTab.Refresh));
 		}
 		#endregion
 
@@ -798,6 +797,9 @@ namespace LANRITOR
 			drizzle.Name = "Drizzle";
 			drizzle.OnStatus += new AImager.StatusHandler(ShowStatus);
 			drizzle.ScopeTrack = telescopeControl;
+			drizzle.PixFrac = 1.0;
+			drizzle.Scale = 1.0;
+			drizzle.MosaicScale = 3.0;
 			drizzle.Cent = imageManager.Cent;
 			drizzle.Cent2 = imageManager.Cent2;
 			drizzle.Roi = imageManager.MainROI;
