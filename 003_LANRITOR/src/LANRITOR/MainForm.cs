@@ -712,8 +712,13 @@ namespace LANRITOR
 				take.Add(lapse);
 			}
 			take.Add(new ContinSave(captureName, settings.FileType, false));
-			imageManager.CreateImageTab(captureName, null);
-			imageManager.TakeImageProcessorList = take;
+			// the image manager's frame handler holds this lock while the chains run on the
+			// frame that a new capture tab clears
+			lock (imageManager)
+			{
+				imageManager.CreateImageTab(captureName, null);
+				imageManager.TakeImageProcessorList = take;
+			}
 			taking = true;
 			liveButton.Checked = true;
 		}
@@ -733,8 +738,11 @@ namespace LANRITOR
 			if (!taking)
 				return;
 			taking = false;
-			imageManager.StopTakingImage();
-			imageManager.TakeImageProcessorList = null;
+			lock (imageManager)
+			{
+				imageManager.StopTakingImage();
+				imageManager.TakeImageProcessorList = null;
+			}
 		}
 
 		private void saveMenuItem_Click(object sender, System.EventArgs e)
@@ -799,7 +807,7 @@ namespace LANRITOR
 			drizzle.ScopeTrack = telescopeControl;
 			drizzle.PixFrac = 1.0;
 			drizzle.Scale = 1.0;
-			drizzle.MosaicScale = 3.0;
+			drizzle.MosaicScale = 1.0;
 			drizzle.Cent = imageManager.Cent;
 			drizzle.Cent2 = imageManager.Cent2;
 			drizzle.Roi = imageManager.MainROI;
