@@ -25,8 +25,7 @@ namespace Valvinex.Imaging
 
 		public void PreviewWindowMouseDown(object sender, System.Windows.Forms.MouseEventArgs mea)
 		{
-			this.ptBeg = this.ptEnd = new Point(mea.X, mea.Y);
-			this.bBlocking = true;
+			MainWindowMouseDown(sender, mea);
 		}
 
 		public void PreviewWindowMouseMove(object sender, System.Windows.Forms.MouseEventArgs mea)
