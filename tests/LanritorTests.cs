@@ -1,0 +1,429 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using LANRITOR;
+using Valvinex.Controls;
+using Valvinex.Imager;
+using Valvinex.Imaging;
+using Valvinex.ScopeConnect;
+using Xunit;
+
+namespace Valvinex.Tests
+{
+	// These tests answer message boxes and stream the camera stand-in: they run alone.
+	[CollectionDefinition("Lanritor", DisableParallelization = true)]
+	public class LanritorCollection
+	{
+	}
+
+	[Collection("Lanritor")]
+	public class LanritorTests
+	{
+		const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+
+		static T Field<T>(object o, string name)
+		{
+			for (Type t = o.GetType(); ; t = t.BaseType)
+				if (t.GetField(name, Any) != null)
+					return (T)t.GetField(name, Any).GetValue(o);
+		}
+
+		static bool Pump(Func<bool> done)
+		{
+			for (int end = Environment.TickCount + 10000; !done() && Environment.TickCount < end; )
+			{
+				Application.DoEvents();
+				Thread.Sleep(5);
+			}
+			Application.DoEvents();
+			return done();
+		}
+
+		// The main window, made and pumped on the test's thread, with what a user clicks.
+		class Lan : IDisposable
+		{
+			public MainForm F = new MainForm();
+			public ImageManagerControl Im;
+
+			public Lan()
+			{
+				F.Show();
+				Im = Get<ImageManagerControl>("imageManager");
+			}
+
+			public T Get<T>(string name)
+			{
+				return Field<T>(F, name);
+			}
+
+			public void Click(string item)
+			{
+				Get<MenuItem>(item).PerformClick();
+			}
+
+			// Chooses the files as the imager, as Camera > Image Files... does.
+			public FileImager Files(params string[] paths)
+			{
+				FileImager f = new FileImager();
+				f.FileList = paths;
+				typeof(MainForm).GetMethod("SetImager", Any).Invoke(F, new object[] { f, null });
+				return f;
+			}
+
+			// Presses Live and pumps until the files have all been shown.
+			public void Play(FileImager f, params string[] paths)
+			{
+				if (paths.Length > 0)
+					f.FileList = paths;
+				IndicatorButton live = Get<IndicatorButton>("liveButton");
+				live.Checked = false;
+				live.Checked = true;
+				Assert.True(Pump(() => !f.Live));
+			}
+
+			public void Dispose()
+			{
+				F.Dispose();
+			}
+		}
+
+		static string Dir(string tag)
+		{
+			string d = new UserSettings().ImageDir + "/Lanritor/" + tag;
+			Directory.CreateDirectory(d);
+			return d;
+		}
+
+		// Writes n 160x120 frames, a star moving by (dx, dy) a frame from (x, y) and one at (120, 90).
+		static string[] Frames(string tag, int n, double x, double y, double dx, double dy)
+		{
+			string[] paths = new string[n];
+			for (int i = 0; i < n; i++)
+			{
+				paths[i] = Dir(tag) + "/f" + i + ".fts";
+				TestFrames.Stars(160, 120, i, x + i * dx, y + i * dy, 200, 1.5, 120, 90, 120, 1.5)
+					.SaveToFile(paths[i], ValvinexImage.FileType.Fits3P);
+			}
+			return paths;
+		}
+
+		// Drags a box with the mouse on the live view or the preview window.
+		static void Box(ImageManagerControl im, bool preview, int x1, int y1, int x2, int y2)
+		{
+			foreach (string e in new[] { "Down", "Move", "Up" })
+				im.GetType().GetMethod((preview ? "Preview" : "Main") + "WindowMouse" + e).Invoke(im,
+					new object[] { null, new MouseEventArgs(MouseButtons.Left, 1, e == "Down" ? x1 : x2, e == "Down" ? y1 : y2, 0) });
+		}
+
+		// The box's centre is within a pixel of (x, y).
+		static void Centred(ROI r, double x, double y)
+		{
+			Assert.InRange(r.XMax - r.XSize / 2 - x, -1, 1);
+			Assert.InRange(r.YMax - r.YSize / 2 - y, -1, 1);
+		}
+
+		// Paints the live view as its Paint event does.
+		static Bitmap Paint(ImageManagerControl im)
+		{
+			PictureBox live = Field<PictureBox>(im, "livePictureBox");
+			Bitmap b = new Bitmap(live.ClientSize.Width, live.ClientSize.Height);
+			using (Graphics g = Graphics.FromImage(b))
+				im.MainWindowPaint(live, new PaintEventArgs(g, new Rectangle(Point.Empty, b.Size)));
+			return b;
+		}
+
+		// Clicks while a watcher answers a message box with OK, a file dialog with the file; gives the
+		// boxes' captions.
+		static string Answer(Action click, string file = null)
+		{
+			string seen = "";
+			bool done = false;
+			ArrayList answered = new ArrayList();
+			Thread watcher = new Thread(delegate()
+			{
+				for (; !done; Thread.Sleep(50))
+					try
+					{
+						foreach (Form f in Application.OpenForms)
+							if (!answered.Contains(f) && f.Visible && f.Modal)
+							{
+								Form box = f;
+								answered.Add(box);
+								bool message = box.GetType().DeclaringType == typeof(MessageBox);
+								seen += message ? box.Text + ";" : "";
+								box.BeginInvoke(new MethodInvoker(delegate
+								{
+									if (message)
+										box.DialogResult = DialogResult.OK;
+									else
+									{
+										object dlg = Field<object>(box, "owner");
+										Field<ComboBox>(dlg, "fileNameComboBox").Text = file;
+										Field<Button>(dlg, "openSaveButton").PerformClick();
+									}
+								}));
+							}
+					}
+					catch (InvalidOperationException)
+					{
+					}
+			});
+			watcher.IsBackground = true;
+			watcher.Start();
+			click();
+			done = true;
+			watcher.Join();
+			return seen;
+		}
+
+		[Fact]
+		public void LiveShowsTheImagersFramesStretchedByTheHistogram()
+		{
+			using (Lan l = new Lan())
+			{
+				Assert.Equal("Live", l.Get<TabControl>("images").SelectedTab.Text);
+				HistogramDisplay hist = l.Get<HistogramDisplay>("histogramDisplay");
+				// A press on the limits turns auto contrast off; the frames then show in 0..20.
+				((CheckBox)hist.Controls["LogCheckbox"]).Checked = false;
+				((NumericUpDown)hist.Controls["Maximum"]).Value = 20;
+				FileImager f = l.Files(Frames("live", 2, 40, 30, 4, 0));
+				l.Play(f);
+				// The sky of 10 is mid grey; the star of the last frame, at (44, 30), white.
+				Bitmap live = (Bitmap)Field<PictureBox>(l.Im, "livePictureBox").Image;
+				Assert.InRange(live.GetPixel(100, 60).G, 120, 135);
+				Assert.Equal(255, live.GetPixel(44, 30).G);
+				Assert.Equal(160, l.Get<PictureBox>("previewPictureBox").Image.Width);
+			}
+		}
+
+		[Fact]
+		public void BoxTracksTheStarAndHasItsStats_PreviewBoxZooms()
+		{
+			using (Lan l = new Lan())
+			{
+				ImageManagerControl im = l.Im;
+				Label quality = Field<Label>(im, "QualityLabel");
+				string[] f = Frames("box", 4, 60, 50, 2, 1);
+				FileImager fi = l.Files(f[0]);
+				l.Play(fi);
+				Box(im, false, 49, 39, 73, 63);
+				Centred(im.MainROI, 60, 50);
+				Assert.True(Pump(() => quality.Text.StartsWith("1st Qual")));
+				ROI r = im.MainROI;
+				double[] v = (from y in Enumerable.Range(r.YMin, r.YSize) from x in Enumerable.Range(r.XMin, r.XSize)
+					select TestFrames.At(fi.CurrentImage, x, y)).ToArray();
+				double mean = v.Average(), sd = Math.Sqrt(v.Sum(a => (a - mean) * (a - mean)) / (v.Length - 1));
+				Assert.Equal(string.Format("{0}\n{1}\n{2:F1}\n{3:F1}", v.Max(), v.Min(), mean, sd),
+					l.Get<StatsDisplay>("statsDisplay").Controls["ValuesLabel"].Text);
+				l.Play(fi, f[1], f[2], f[3]);
+				Centred(im.MainROI, 66, 53);
+
+				Box(im, false, 111, 81, 131, 101);
+				Centred(im.SecondROI, 120, 90);
+				Assert.True(Pump(() => quality.Text.Contains("2nd Qual")));
+				Box(im, false, 5, 5, 5, 5);
+				Assert.Null(im.MainROI);
+				Assert.Null(im.SecondROI);
+				Assert.True(Pump(() => quality.Text.StartsWith("Draw box")));
+
+				// A box on the preview fills the live view: the star at (66, 53) lies 16/40 and 13/30 into it.
+				Box(im, true, 50, 40, 90, 70);
+				Assert.Equal("XY(50,40)(90,70)", Field<ROI>(im, "pvwROI").ToString());
+				Bitmap b = Paint(im);
+				Assert.True(b.GetPixel(b.Width * 16 / 40, b.Height * 13 / 30).G > 150);
+				Assert.True(b.GetPixel(66, 53).G < 50);
+				Box(im, true, 9, 9, 9, 9);
+				Assert.Null(Field<ROI>(im, "pvwROI"));
+			}
+		}
+
+		[Fact]
+		public void TakeThenStopLeavesATabAndFiles_OpenSaveCloseAndHistogramOnATab()
+		{
+			using (Lan l = new Lan())
+			{
+				TabControl tabs = l.Get<TabControl>("images");
+				l.Get<TextBox>("objectTextBox").Text = "LanTake";
+				FileImager fi = l.Files(Frames("take", 3, 50, 40, 1, 0));
+				l.Click("takeMenuItem");
+				Assert.True(Pump(() => !fi.Live));
+				l.Click("stopMenuItem");
+				Control tab = tabs.SelectedTab;
+				Assert.Matches("^LanTake[0-9]+-3$", tab.Name);
+				string dir = new UserSettings().ImageDir + "/", root = tab.Name.Substring(0, tab.Name.Length - 1);
+				for (int i = 1; i <= 3; i++)
+					Assert.True(File.Exists(dir + root + i + ".fts"));
+				// The tab holds the last frame, its star at (52, 40).
+				Bitmap b = (Bitmap)((PictureBox)tab.Controls[0]).Image;
+				Assert.True(b.GetPixel(52, 40).G > b.GetPixel(50, 40).G + 50);
+
+				Answer(() => l.Click("openMenuItem"), dir + root + "1.fts");
+				tab = tabs.SelectedTab;
+				Assert.Equal(root + "1", tab.Text);
+				HistogramDisplay hist = l.Get<HistogramDisplay>("histogramDisplay");
+				Assert.Equal(210, TestFrames.At(hist.LastImage, 50, 40));
+				((NumericUpDown)hist.Controls["Minimum"]).Value = 0;
+				((NumericUpDown)hist.Controls["Maximum"]).Value = 20;
+				Assert.InRange(((Bitmap)((PictureBox)tab.Controls[0]).Image).GetPixel(100, 60).G, 120, 135);
+
+				File.Delete(dir + root + "1.fts");
+				l.Click("saveMenuItem");
+				Assert.Equal(210, TestFrames.At(new ValvinexImage(dir + root + "1.fts"), 50, 40));
+				l.Click("closeMenuItem");
+				Assert.DoesNotContain(tab, tabs.TabPages.Cast<object>());
+			}
+		}
+
+		[Theory]
+		[InlineData("stack", 160)]
+		[InlineData("drizzle", 480)]
+		public void StackAndDrizzleFillTheCaptureTabAroundTheBox(string process, int width)
+		{
+			using (Lan l = new Lan())
+			{
+				string[] f = Frames(process, 10, 60, 50, 1, 1);
+				FileImager fi = l.Files(f[0]);
+				l.Play(fi);
+				Box(l.Im, false, 48, 38, 72, 62);
+				// Drizzle asks whether to go on without the telescope guiding.
+				Assert.Equal(process == "drizzle" ? "Telescope not tracking;" : "", Answer(() => l.Click(process + "MenuItem")));
+				l.Click("edgesOnlyMenuItem");
+				l.Get<TextBox>("objectTextBox").Text = "Lan" + process;
+				l.Click("takeMenuItem");
+				l.Play(fi, f);
+				// The frames are combined onto the first one's star, on drizzle's canvas 3 times as wide.
+				ValvinexImage combined = l.Get<IImageProcessable>(process).LastImage;
+				int o = (width - 160) / 2;
+				Assert.InRange(combined.theStats.numStacked, 3, 10);
+				Assert.InRange(TestFrames.MaxAt(combined) % width - 60 - o, 0, 1);
+				Assert.InRange(TestFrames.MaxAt(combined) / width - 50 - o * 3 / 4, 0, 1);
+				// The capture tab shows them through the edge filter, which leaves flat sky at 0.
+				ValvinexImage shown = Field<ValvinexImage>(l.Im, "lastCurrentImage");
+				Assert.Equal(10, TestFrames.At(combined, 100 + o, 100 + o * 3 / 4));
+				Assert.Equal(0, TestFrames.At(shown, 100 + o, 100 + o * 3 / 4));
+				Assert.Equal(width, l.Im.CurrentPictureBox.Image.Width);
+				l.Click("stopMenuItem");
+			}
+		}
+
+		[Fact]
+		public void TimeLapseAlternatesTakingAndWaiting()
+		{
+			using (Lan l = new Lan())
+			{
+				l.Get<IntUpDown>("imagingUpDown").Value = 1;
+				l.Get<IntUpDown>("waitingUpDown").Value = 1;
+				string name = "Lapse" + Environment.TickCount;
+				l.Get<TextBox>("objectTextBox").Text = name;
+				FileImager fi = l.Files(Enumerable.Repeat(Frames("lapse", 1, 50, 40, 0, 0)[0], 24).ToArray());
+				// A frame every 100 ms, as from a camera.
+				fi.OnNewImage += delegate { Thread.Sleep(100); };
+				l.Click("timeLapseMenuItem");
+				Assert.True(Pump(() => !fi.Live));
+				l.Click("stopMenuItem");
+				// Each span of taking saves a series of its own.
+				DirectoryInfo dir = new DirectoryInfo(new UserSettings().ImageDir);
+				FileInfo[] first = dir.GetFiles(name + "1-*"), second = dir.GetFiles(name + "2-*");
+				Assert.InRange(first.Length, 5, 12);
+				Assert.InRange(second.Length, 2, 12);
+				Assert.InRange((second.Min(i => i.LastWriteTime) - first.Max(i => i.LastWriteTime)).TotalSeconds, 0.9, 2);
+			}
+		}
+
+		[Fact]
+		public unsafe void DarksAreTakenAndSubtractedFromTheMenu()
+		{
+			using (Lan l = new Lan())
+			{
+				// Dark frames of the camera's size: 20 with a warm square of 120 over 280..319, 200..239.
+				ValvinexImage dark = new ValvinexImage(640, 480, 640);
+				double* d = (double*)dark.ImageData.ToPointer();
+				for (int i = 0; i < 640 * 480; i++)
+					d[i] = i % 640 / 40 == 7 && i / 640 / 40 == 5 ? 120 : 20;
+				string path = Dir("darks") + "/dark.fts";
+				dark.SaveToFile(path, ValvinexImage.FileType.Fits3P);
+				FileImager fi = l.Files(Enumerable.Repeat(path, 60).ToArray());
+				l.Click("takeDarksMenuItem");
+				Assert.True(Pump(() => fi.TheRawImageProcessorList == null));
+				string dir = new UserSettings().DarkDir + "/";
+				Assert.True(File.Exists(dir + "Dark030.0_.fts"));
+				ValvinexImage one = new ValvinexImage(dir + "Dark001.0_.fts");
+				Assert.Equal(new double[] { 0, 100 }, new[] { TestFrames.At(one, 10, 10), TestFrames.At(one, 300, 220) });
+
+				// The LANRITOR camera at 1 s, the exposure of that dark.
+				l.Click("cmosMenuItem");
+				for (int i = 0; i < 7; i++)
+					l.Click("longerMenuItem");
+				AImager cam = l.Get<AImager>("theImager");
+				Assert.Equal(1.0, cam.ExposureTime);
+				// With Dark Subtract on, its frames lose the warm square against the sky beside it.
+				l.Click("darkSubMenuItem");
+				double[] mean = null;
+				cam.OnNewImage += delegate(object s, ImageEventArgs e)
+				{
+					double[] m = new double[2];
+					for (int y = 205; y < 235; y++)
+						for (int x = 285; x < 315; x++)
+						{
+							m[0] += TestFrames.At(e.theImage, x, y) / 900;
+							m[1] += TestFrames.At(e.theImage, x + 40, y) / 900;
+						}
+					mean = m;
+				};
+				l.Get<IndicatorButton>("liveButton").Checked = true;
+				Assert.True(Pump(() => mean != null));
+				Assert.InRange(mean[1] - mean[0], 80, 120);
+			}
+		}
+
+		[Fact]
+		public void TelescopeControlChecksCalibratesGuidesAndShowsTheReference()
+		{
+			using (Lan l = new Lan())
+			{
+				TelescopeControl tc = l.Get<TelescopeControl>("telescopeControl");
+				Autostar scope = tc.AutoTracker.TheScope;
+				Assert.Equal("Passed;", Answer(Field<Button>(tc, "checkButton").PerformClick));
+				Assert.True(scope.Connected);
+
+				// The star sits where the mount's pulses move it: px per ms of +RA and of +Dec.
+				string path = Dir("guide") + "/sky.fts";
+				double x = 60, y = 60;
+				int sent = 0;
+				Action sky = () => TestFrames.Stars(160, 120, sent, x, y, 200, 1.5).SaveToFile(path, ValvinexImage.FileType.Fits3P);
+				sky();
+				FileImager fi = l.Files(path);
+				l.Play(fi);
+				Box(l.Im, false, 45, 45, 75, 75);
+				Field<IndicatorButton>(tc, "guideButton").Checked = true;
+				Assert.True(tc.Tracking);
+				fi.OnNewImage += delegate
+				{
+					for (; sent < scope.Pulses.Count; sent++)
+					{
+						Autostar.Pulse p = (Autostar.Pulse)scope.Pulses[sent];
+						double r = p.RaDir == Autostar.Direction.PLUS_RA ? p.RaMs : -p.RaMs;
+						double d = p.DecDir == Autostar.Direction.PLUS_DEC ? p.DecMs : -p.DecMs;
+						x += r * 0.004 + d * 0.001;
+						y += r * 0.001 - d * 0.004;
+					}
+					sky();
+				};
+				l.Play(fi, Enumerable.Repeat(path, 80).ToArray());
+				AutoGuide ag = tc.AutoTracker;
+				Assert.Equal(AutoGuide.state.guide, ag.CurState);
+				Assert.True(ag.Calibrated);
+				// Calibration moved the star off; guiding brings it to the reference.
+				Assert.InRange(Math.Sqrt(Math.Pow(x - ag.RefX, 2) + Math.Pow(y - ag.RefY, 2)), 0, 0.5);
+				// The live view marks the reference with a gold cross.
+				Bitmap b = Paint(l.Im);
+				Assert.Equal(Color.Gold.ToArgb(), b.GetPixel((int)ag.RefX, (int)ag.RefY - 12).ToArgb());
+			}
+		}
+	}
+}
