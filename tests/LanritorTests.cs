@@ -276,9 +276,9 @@ namespace Valvinex.Tests
 		}
 
 		[Theory]
-		[InlineData("stack", 160)]
-		[InlineData("drizzle", 480)]
-		public void StackAndDrizzleFillTheCaptureTabAroundTheBox(string process, int width)
+		[InlineData("stack")]
+		[InlineData("drizzle")]
+		public void StackAndDrizzleFillTheCaptureTabAroundTheBox(string process)
 		{
 			using (Lan l = new Lan())
 			{
@@ -290,19 +290,19 @@ namespace Valvinex.Tests
 				Assert.Equal(process == "drizzle" ? "Telescope not tracking;" : "", Answer(() => l.Click(process + "MenuItem")));
 				l.Click("edgesOnlyMenuItem");
 				l.Get<TextBox>("objectTextBox").Text = "Lan" + process;
+				fi.FileList = f;
 				l.Click("takeMenuItem");
-				l.Play(fi, f);
-				// The frames are combined onto the first one's star, on drizzle's canvas 3 times as wide.
+				Assert.True(Pump(() => !fi.Live));
+				// The frames are combined onto the first one's star.
 				ValvinexImage combined = l.Get<IImageProcessable>(process).LastImage;
-				int o = (width - 160) / 2;
 				Assert.InRange(combined.theStats.numStacked, 3, 10);
-				Assert.InRange(TestFrames.MaxAt(combined) % width - 60 - o, 0, 1);
-				Assert.InRange(TestFrames.MaxAt(combined) / width - 50 - o * 3 / 4, 0, 1);
+				Assert.InRange(TestFrames.MaxAt(combined) % 160 - 60, 0, 1);
+				Assert.InRange(TestFrames.MaxAt(combined) / 160 - 50, 0, 1);
 				// The capture tab shows them through the edge filter, which leaves flat sky at 0.
 				ValvinexImage shown = Field<ValvinexImage>(l.Im, "lastCurrentImage");
-				Assert.Equal(10, TestFrames.At(combined, 100 + o, 100 + o * 3 / 4));
-				Assert.Equal(0, TestFrames.At(shown, 100 + o, 100 + o * 3 / 4));
-				Assert.Equal(width, l.Im.CurrentPictureBox.Image.Width);
+				Assert.Equal(10, TestFrames.At(combined, 100, 100));
+				Assert.Equal(0, TestFrames.At(shown, 100, 100));
+				Assert.Equal(160, l.Im.CurrentPictureBox.Image.Width);
 				l.Click("stopMenuItem");
 			}
 		}

@@ -622,6 +622,7 @@ namespace LANRITOR
 			list.Add(darks);
 			theImager.TheRawImageProcessorList = list;
 			liveButton.Checked = true;
+			theImager.BeginImaging(true);
 		}
 
 		private void darks_OnProcessComplete(object source, ImageEventArgs eventArgs)
@@ -652,10 +653,22 @@ namespace LANRITOR
 				theImager.Gain = gainUpDown.Value / 100.0;
 		}
 
+		/// <summary>
+		/// A run that ends by itself, as a list of files does, ends with no event arguments and
+		/// releases the Live button.
+		/// </summary>
 		private void imager_OnNewImage(object sender, ImageEventArgs e)
 		{
-			if (e != null && e.theImage != null)
+			if (e == null)
+				liveButton.BeginInvoke(new MethodInvoker(LiveEnded));
+			else if (e.theImage != null)
 				previewPictureBox.BeginInvoke(new MethodInvoker(ShowPreview));
+		}
+
+		private void LiveEnded()
+		{
+			if (theImager != null && !theImager.Live)
+				liveButton.Checked = false;
 		}
 
 		private void ShowPreview()
@@ -721,6 +734,7 @@ namespace LANRITOR
 			}
 			taking = true;
 			liveButton.Checked = true;
+			theImager.BeginImaging(true);
 		}
 
 		private void lapse_OnProcessComplete(object source, ImageEventArgs eventArgs)
