@@ -725,13 +725,8 @@ namespace LANRITOR
 				take.Add(lapse);
 			}
 			take.Add(new ContinSave(captureName, settings.FileType, false));
-			// the image manager's frame handler holds this lock while the chains run on the
-			// frame that a new capture tab clears
-			lock (imageManager)
-			{
-				imageManager.CreateImageTab(captureName, null);
-				imageManager.TakeImageProcessorList = take;
-			}
+			imageManager.CreateImageTab(captureName, null);
+			imageManager.TakeImageProcessorList = take;
 			taking = true;
 			liveButton.Checked = true;
 			theImager.BeginImaging(true);
@@ -752,11 +747,8 @@ namespace LANRITOR
 			if (!taking)
 				return;
 			taking = false;
-			lock (imageManager)
-			{
-				imageManager.StopTakingImage();
-				imageManager.TakeImageProcessorList = null;
-			}
+			imageManager.StopTakingImage();
+			imageManager.TakeImageProcessorList = null;
 		}
 
 		private void saveMenuItem_Click(object sender, System.EventArgs e)

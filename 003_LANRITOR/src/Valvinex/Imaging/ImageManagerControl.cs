@@ -900,8 +900,8 @@ namespace Valvinex.Imaging
 			images.TabPages.Add(ImageTab);
 
 			// A null image opens a tab for an ongoing capture. Its frames arrive through
-			// AssignImage, and the previous frames are cleared so nothing from an earlier capture
-			// gets saved.
+			// AssignImage, and the previous frames are cleared, under the lock the frame handler
+			// holds while it processes currentImage, so nothing from an earlier capture gets saved.
 			if (pic == null)
 			{
 				CurrentImageTab = ImageTab;
@@ -911,9 +911,12 @@ namespace Valvinex.Imaging
 				this.defFont=ImageTab.Font;
 				ImageTab.Font = new Font(ImageTab.Font, ImageTab.Font.Style | System.Drawing.FontStyle.Bold);
 				ImageTab.Title = ObjName;
-				currentImage = null;
-				lastImage = null;
-				lastCurrentImage = null;
+				lock(this)
+				{
+					currentImage = null;
+					lastImage = null;
+					lastCurrentImage = null;
+				}
 			}
 			else
 			{
