@@ -19,9 +19,11 @@ namespace Valvinex.Tests
 			public int Seq, Seen;
 			public Autostar Scope = new Autostar();
 			public AutoGuide Ag = new AutoGuide();
+			public string Cal;
 
 			public Sky()
 			{
+				Ag.OnStatus += delegate(string st) { if (st.StartsWith("A:")) Cal = st; };
 				Ag.TheScope = Scope;
 				Ag.Cent = new Centroid();
 				Ag.Roi = new ROI(25, 25, 56, 56, 96, 96);
@@ -54,11 +56,11 @@ namespace Valvinex.Tests
 		}
 
 		// Connects and runs the guider from backlash through calibration until it guides.
-		static Sky calibrated()
+		static Sky calibrated(Sky s = null)
 		{
-			Sky s = new Sky();
+			s = s ?? new Sky();
 			string states = "";
-			Assert.True(s.Scope.Connect("com1", ClientType.ELECTRONIC_IMAGER, 0));
+			Assert.True(s.Scope.Connected || s.Scope.Connect("com1", ClientType.ELECTRONIC_IMAGER, 0));
 			Assert.Equal(0, s.Ag.InitProcess());
 			for (int i = 0; i < 40 && s.Ag.CurState != AutoGuide.state.guide; i++)
 			{
@@ -87,9 +89,24 @@ namespace Valvinex.Tests
 		}
 
 		[Fact]
-		public void CorrectsStarStraightBelowReference()
+		public void RecalibrationAfterGuidingMeasuresTheSameScale()
 		{
-			// The star moves along the sensor's Y only, so its X centroid equals the reference X.
+			// Guiding limits its pulses to half the box, a little under the calibration move.
+			Sky s = calibrated();
+			string first = s.Cal;
+			for (int i = 0; i < 4; i++)
+				s.Frame(true);
+			s.Ag.Calibrated = false;
+			calibrated(s);
+			Assert.Equal(first, s.Cal);
+		}
+
+		[Theory]
+		[InlineData(0, 4)]
+		[InlineData(4, 0)]
+		public void CorrectsStarStraightOffTheReference(double dx, double dy)
+		{
+			// The star moves along one sensor axis only, so its other centroid equals the reference's.
 			Sky s = calibrated();
 			s.X = 48;
 			s.Y = 40;
@@ -97,11 +114,12 @@ namespace Valvinex.Tests
 				s.Frame(false);
 			s.Ag.RefX = s.Ag.Cent.XCentroid;
 			s.Ag.RefY = s.Ag.Cent.YCentroid;
-			s.Y = 44;
+			s.X += dx;
+			s.Y += dy;
 			int sent = s.Scope.Pulses.Count;
 			while (s.Scope.Pulses.Count == sent)
 				s.Frame(false);
-			Assert.Equal(s.Ag.RefX, s.Ag.Cent.XCentroid);
+			Assert.True(s.Ag.RefX == s.Ag.Cent.XCentroid || s.Ag.RefY == s.Ag.Cent.YCentroid);
 			double before = s.Miss();
 			s.Apply((Autostar.Pulse)s.Scope.Pulses[sent]);
 			Assert.True(s.Miss() < before / 2, "missed by " + s.Miss() + " from " + before);

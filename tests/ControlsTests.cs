@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using Valvinex.Controls;
 using Valvinex.Imaging;
@@ -60,6 +62,28 @@ namespace Valvinex.Tests
 			hd.Gamma = 2.0;
 			Assert.Equal(2.0, im.Gamma, 6);
 			Assert.True(redisplays > 0);
+		}
+
+		[Fact]
+		public unsafe void HistogramDisplayDrawsTheLevelsOfA16BitFrame()
+		{
+			// A sky of 2000±50 in 0..65535: hundreds of levels share each column.
+			ValvinexImage im = new ValvinexImage(16, 16, 16);
+			im.MaxIntensity = 65535;
+			for (int i = 0; i < 256; i++)
+				((double*)im.ImageData.ToPointer())[i] = 1950 + i % 101;
+			HistogramDisplay hd = new HistogramDisplay();
+			hd.ProcessImage(ref im, null);
+			using (Bitmap b = new Bitmap(1, 1))
+			using (Graphics g = Graphics.FromImage(b))
+				typeof(HistogramDisplay).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance)
+					.Invoke(hd, new object[] { new PaintEventArgs(g, Rectangle.Empty) });
+			Bitmap drawn = (Bitmap)typeof(HistogramDisplay).GetField("offScreenBmp", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hd);
+			int bars = 0;
+			for (int x = 0; x < drawn.Width; x++)
+				if (drawn.GetPixel(x, 60).ToArgb() != SystemColors.GrayText.ToArgb())
+					bars++;
+			Assert.InRange(bars, 1, 2);
 		}
 
 		[Fact]

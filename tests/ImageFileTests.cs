@@ -22,11 +22,11 @@ namespace Valvinex.Tests
 			return d;
 		}
 
-		// An 8x4 colour picture, each pixel its own colour.
-		internal static Bitmap Picture()
+		// A w x 4 colour picture, each pixel its own colour.
+		internal static Bitmap Picture(int w = 8)
 		{
-			Bitmap b = new Bitmap(8, 4, PixelFormat.Format24bppRgb);
-			for (int x = 0; x < 8; x++)
+			Bitmap b = new Bitmap(w, 4, PixelFormat.Format24bppRgb);
+			for (int x = 0; x < w; x++)
 				for (int y = 0; y < 4; y++)
 					b.SetPixel(x, y, Color.FromArgb(x * 30, y * 60, 200 - x * 20 - y));
 			return b;
@@ -50,7 +50,7 @@ namespace Valvinex.Tests
 		}
 
 		// The value field of a header card, read as the file's 80-character ASCII cards.
-		static string Card(string file, string key)
+		internal static string Card(string file, string key)
 		{
 			string h = Encoding.ASCII.GetString(File.ReadAllBytes(file.Replace('\\', '/')));
 			for (int i = 0; i + 80 <= h.Length; i += 80)
@@ -74,13 +74,14 @@ namespace Valvinex.Tests
 		[InlineData(ValvinexImage.FileType.Png, true)]
 		public void OpensPngAndSavesPictures(ValvinexImage.FileType type, bool lossless)
 		{
+			// Rows of 9 pixels need padding in a 24-bit bitmap.
 			string dir = Dir("raster" + type);
-			Picture().Save(dir.Replace('\\', '/') + "/in.png", ImageFormat.Png);
+			Picture(9).Save(dir.Replace('\\', '/') + "/in.png", ImageFormat.Png);
 			ValvinexImage im = new ValvinexImage(dir + "\\in.png");
 			Assert.True(im.isValid);
 			Assert.True(im.IsColor);
-			Assert.Equal(8, im.Width);
-			Assert.Equal(3 * 30, Plane(im.ImageDataRed, im)[3 + 8]);
+			Assert.Equal(9, im.Width);
+			Assert.Equal(3 * 30, Plane(im.ImageDataRed, im)[3 + 9]);
 
 			string outName = dir + "\\out" + ValvinexImage.FileTypeExt(type);
 			Assert.Equal(0, im.SaveToFile(outName, type));
@@ -92,6 +93,22 @@ namespace Valvinex.Tests
 				Assert.Equal(Plane(im.ImageDataRed, im), Plane(back.ImageDataRed, back));
 				Assert.Equal(Plane(im.ImageDataBlue, im), Plane(back.ImageDataBlue, back));
 			}
+		}
+
+		[Fact]
+		public void OpenWaitsWhileTheImageIsConverted()
+		{
+			string name = Dir("lock") + "\\m.fts";
+			Mono(0, 1).SaveToFile(name, ValvinexImage.FileType.Fits3P);
+			ValvinexImage im = new ValvinexImage(name);
+			Thread reload = new Thread(delegate() { im.Open(name); });
+			// The display conversion holds the image's lock, as TheBitmap does on the UI thread.
+			lock (im)
+			{
+				reload.Start();
+				Assert.False(reload.Join(300));
+			}
+			Assert.True(reload.Join(5000));
 		}
 
 		[Fact]

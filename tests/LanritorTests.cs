@@ -227,12 +227,16 @@ namespace Valvinex.Tests
 				Assert.Null(im.SecondROI);
 				Assert.True(Pump(() => quality.Text.StartsWith("Draw box")));
 
-				// A box on the preview fills the live view: the star at (66, 53) lies 16/40 and 13/30 into it.
+				// A box on the preview of a 240-wide frame fills the live view: (50,40)-(90,70) on the
+				// 160-wide preview is (75,60)-(135,105) of the frame, the star at (99, 80) 24/60 and 20/45 into it.
+				string wide = Dir("box") + "/wide.fts";
+				TestFrames.Stars(240, 180, 0, 99, 80, 200, 1.5).SaveToFile(wide, ValvinexImage.FileType.Fits3P);
+				l.Play(fi, wide);
 				Box(im, true, 50, 40, 90, 70);
 				Assert.Equal("XY(50,40)(90,70)", Field<ROI>(im, "pvwROI").ToString());
 				Bitmap b = Paint(im);
-				Assert.True(b.GetPixel(b.Width * 16 / 40, b.Height * 13 / 30).G > 150);
-				Assert.True(b.GetPixel(66, 53).G < 50);
+				Assert.True(b.GetPixel(b.Width * 24 / 60, b.Height * 20 / 45).G > 150);
+				Assert.True(b.GetPixel(99, 80).G < 50);
 				Box(im, true, 9, 9, 9, 9);
 				Assert.Null(Field<ROI>(im, "pvwROI"));
 			}
@@ -272,6 +276,25 @@ namespace Valvinex.Tests
 				Assert.Equal(210, TestFrames.At(new ValvinexImage(dir + root + "1.fts"), 50, 40));
 				l.Click("closeMenuItem");
 				Assert.DoesNotContain(tab, tabs.TabPages.Cast<object>());
+			}
+		}
+
+		[Fact]
+		public void SaveOfTheCaptureTabKeepsTheCamerasHeader()
+		{
+			using (Lan l = new Lan())
+			{
+				l.Click("cmosMenuItem");
+				string name = "LanCam" + Environment.TickCount, dir = new UserSettings().ImageDir + "/";
+				l.Get<TextBox>("objectTextBox").Text = name;
+				l.Click("takeMenuItem");
+				Assert.True(Pump(() => Directory.GetFiles(dir, name + "*-2.fts").Length > 0));
+				l.Click("stopMenuItem");
+				string file = dir + l.Get<TabControl>("images").SelectedTab.Name + ".fts";
+				File.Delete(file);
+				l.Click("saveMenuItem");
+				Assert.Equal(l.Get<AImager>("theImager").ExposureTime, double.Parse(ImageFileTests.Card(file, "EXPTIME")));
+				Assert.Equal("LANRITOR", ImageFileTests.Card(file, "INSTRUME"));
 			}
 		}
 
@@ -363,6 +386,17 @@ namespace Valvinex.Tests
 				l.Get<IndicatorButton>("liveButton").Checked = true;
 				Assert.True(Pump(() => mean != null));
 				Assert.InRange(mean[1] - mean[0], 80, 120);
+			}
+		}
+
+		[Fact]
+		public void DsiTakesDarksFromTheMenu()
+		{
+			using (Lan l = new Lan())
+			{
+				l.Click("dsiMenuItem");
+				l.Click("takeDarksMenuItem");
+				Assert.True(Pump(() => l.F.Text.Contains("Adj offset") || l.F.Text.Contains("Dark Frame")));
 			}
 		}
 

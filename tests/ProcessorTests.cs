@@ -171,10 +171,40 @@ namespace Valvinex.Tests
 				}
 			}
 			Assert.Equal(3, dz.ImageCount);
+			Assert.Equal(2, dz.LastImage.theStats.Exposure);
 			Assert.Equal(96, dz.LastImage.Width);
 			Assert.Equal(96, dz.LastImage.Height);
 			Assert.Equal(peak, TestFrames.MaxAt(dz.LastImage));
 			Assert.True(TestFrames.At(dz.LastImage, peak % 96, peak / 96) > 0.8 * first);
+		}
+
+		[Fact]
+		public unsafe void DrizzleDeRotatesOntoTheSecondBox()
+		{
+			// The second star lies 12 px right of the first, then turned 0.3 rad about it.
+			Drizzle dz = new Drizzle();
+			dz.Scale = dz.PixFrac = 1;
+			dz.MosaicScale = 2;
+			dz.Quality = 0;
+			ROI roi = new ROI(12, 12, 28, 28, 48, 48), roi2 = new ROI(26, 12, 40, 30, 48, 48);
+			dz.Cent = new Centroid();
+			dz.Cent2 = new Centroid();
+			dz.Roi = roi;
+			dz.Roi2 = roi2;
+			dz.InitProcess();
+			double sum = 0;
+			for (int i = 0; i < 2; i++)
+			{
+				ValvinexImage im = TestFrames.Stars(48, 48, 5 * i, 20, 20, 200, 1.2, 20 + 12 * Math.Cos(0.3 * i), 20 + 12 * Math.Sin(0.3 * i), 200, 1.2);
+				dz.Cent.ProcessImage(ref im, roi);
+				dz.Cent2.ProcessImage(ref im, roi2);
+				dz.ProcessImage(ref im, roi);
+			}
+			// Each frame's pixels share out a weight of one each, wherever they land.
+			double* w = (double*)dz.LastImage.ImageDataWei.ToPointer();
+			for (int i = 0; i < 96 * 96; i++)
+				sum += w[i];
+			Assert.Equal(2 * 48 * 48, sum, 6);
 		}
 
 		// A 12x12 frame of 10 with a square of 20 over rows and columns 4..7.

@@ -621,9 +621,8 @@ namespace Valvinex.Controls
 
                 for (int x = 0; x < imageRect.Right; ++x)
                 {
-                    // When several levels share one column, only the level at the column's start
-                    // is sampled. The while loop below, which takes the highest bin, only runs
-                    // when there are fewer levels than pixels.
+                    // When several levels share one column, the while loop below takes the highest
+                    // bin among them.
                     int xVal = (int)(x * xScaleFactor)+theMin;
                     if (!(xVal == lastX && lastHeight == 0))
                     {
@@ -634,7 +633,7 @@ namespace Valvinex.Controls
                                 lastX = xVal;
                                 lastHeight = valuesTable[xVal];
 
-                                while (xScaleFactor < 1 && xVal != 0 && ( xVal-theMin) * xScaleFactor > x - 1 )
+                                while (xScaleFactor > 1 && xVal != 0 && (xVal-theMin) / xScaleFactor > x - 1)
                                 {
                                     --xVal;
                                     if (valuesTable[xVal] > lastHeight )

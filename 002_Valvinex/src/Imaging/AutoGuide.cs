@@ -415,10 +415,7 @@ namespace Valvinex.Imaging
                         milSec = calShift * secPerPix * 1000.0;
                         if (milSec > MaxCorTime)
                         {
-                            // Integer division: MaxCorTime/1000 drops the fraction before
-                            // converting to pixels, so calShift can come out slightly small (1500
-                            // ms gives 1).
-                            calShift = MaxCorTime / 1000 / secPerPix;
+                            calShift = MaxCorTime / 1000.0 / secPerPix;
                             milSec = MaxCorTime;
                         }
                         refX /= avgCnt;
@@ -680,7 +677,7 @@ namespace Valvinex.Imaging
                 angle = Math.Atan(Math.Abs(difY / difX));
             }
 
-            if (difX < 0 && difY > 0)
+            if (difX < 0 && difY >= 0)
             {
                 angle = Math.PI - angle;
             }

@@ -342,6 +342,7 @@ namespace Valvinex.Imaging {
 
 				DOBOX(image, dX, dY, dA);
 				imageCount++;
+				combineImage.theStats = image.theStats;
 				combineImage.theStats.numStacked = imageCount;
 
 				if ( statusHandler != null ) {
@@ -867,7 +868,7 @@ namespace Valvinex.Imaging {
 				return 0;
 			}
 
-			if ( VST < 0 ) {
+			if ( QST < 0 ) {
 				QST = 0.0;
 				VST = -QD / SLOPE;
 			}

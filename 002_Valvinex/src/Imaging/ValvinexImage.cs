@@ -318,10 +318,15 @@ namespace Valvinex.Imaging
         {
             get
             {
-                // Reading this property rebuilds the lookup table and the bitmap every time.
-                CreateConvTable();
-                ConvToBitmap();
-                return theBitmap;
+                // Reading this property rebuilds the lookup table and the bitmap every time, under
+                // the lock that Open takes, so a reload on another thread can't change the image
+                // between the two.
+                lock (this)
+                {
+                    CreateConvTable();
+                    ConvToBitmap();
+                    return theBitmap;
+                }
             }
             set
             {	// Creates the blob from the Bitmap
@@ -331,10 +336,9 @@ namespace Valvinex.Imaging
         }
         public ValvinexImage(int width, int height, int pitch)
         {
-            // Widths are rounded up to a multiple of 4 so that a 24-bit bitmap row of width * 3
-            // bytes needs no padding; ConvToBitmap addresses rows that way. For example, 638
-            // becomes 640 and pitch becomes 640. When the width is already a multiple of 4, the
-            // caller's pitch is kept and need not equal width.
+            // Widths are rounded up to a multiple of 4. For example, 638 becomes 640 and pitch
+            // becomes 640. When the width is already a multiple of 4, the caller's pitch is kept
+            // and need not equal width.
             if (width % 4 != 0)
             {
                 width += 4 - (width % 4);
@@ -370,13 +374,13 @@ namespace Valvinex.Imaging
             width = image.Width;
             height = image.Height;
             pitch = image.Pitch;
-            theStats = new IStats();
+            theStats = image.theStats;
             this.MaxIntensity = image.MaxIntensity;
             this.hiStretch = image.HiStretch;
             this.loStretch = image.LoStretch;
             this.gamma = image.Gamma;
             // The buffers are allocated by the Copy operation, which also takes the source
-            // MaxIntensity; the stats start empty.
+            // MaxIntensity.
             this.math(mathType.Copy, image, 0, 0);
         }
         public bool isValid
@@ -410,46 +414,49 @@ namespace Valvinex.Imaging
 
         public bool Open(String fileName)
         {
-            fileName = fileName.Replace('\\', Path.DirectorySeparatorChar);
-            bmpValid = false;
-            // The extension test is case-sensitive; any other extension goes through
-            // System.Drawing.
-            if (System.IO.Path.GetExtension(fileName) == ".fits" ||
-                System.IO.Path.GetExtension(fileName) == ".fit" ||
-                System.IO.Path.GetExtension(fileName) == ".fts")
+            lock (this)
             {
-                if (loadFitsImage(fileName) == 0)
+                fileName = fileName.Replace('\\', Path.DirectorySeparatorChar);
+                bmpValid = false;
+                // The extension test is case-sensitive; any other extension goes through
+                // System.Drawing.
+                if (System.IO.Path.GetExtension(fileName) == ".fits" ||
+                    System.IO.Path.GetExtension(fileName) == ".fit" ||
+                    System.IO.Path.GetExtension(fileName) == ".fts")
                 {
-                    isValid = true;
+                    if (loadFitsImage(fileName) == 0)
+                    {
+                        isValid = true;
+                    }
+                    else
+                    {
+                        isValid = false;
+                    }
                 }
                 else
                 {
-                    isValid = false;
-                }
-            }
-            else
-            {
-                try
-                {
-                    // The decoded file is copied into a second Bitmap and the first is disposed,
-                    // because GDI+ keeps the file open for as long as a Bitmap loaded from it
-                    // exists.
-                    Bitmap tmpBitmap = new Bitmap(fileName);
-                    theBitmap = new Bitmap(tmpBitmap);
+                    try
+                    {
+                        // The decoded file is copied into a second Bitmap and the first is disposed,
+                        // because GDI+ keeps the file open for as long as a Bitmap loaded from it
+                        // exists.
+                        Bitmap tmpBitmap = new Bitmap(fileName);
+                        theBitmap = new Bitmap(tmpBitmap);
 
-                    ConvFromBitmap();
+                        ConvFromBitmap();
+                        theStats = new IStats();
+                        isValid = true;
+                        tmpBitmap.Dispose();
+                    }
+                    catch
+                    {
+                        isValid = false;
+                    }
+                }
+                if (!isValid)
                     theStats = new IStats();
-                    isValid = true;
-                    tmpBitmap.Dispose();
-                }
-                catch
-                {
-                    isValid = false;
-                }
+                return isValid;
             }
-            if (!isValid)
-                theStats = new IStats();
-            return isValid;
         }
 
         public int Pitch
@@ -774,8 +781,6 @@ namespace Valvinex.Imaging
                         theBitmap.Dispose();
                     theBitmap = new Bitmap(width, height, PixelFormat.Format32bppRgb);
                 }
-                // Rows are addressed as width * 3 bytes instead of bitmapData.Stride, which
-                // matches only while width is a multiple of 4.
                 BitmapData bitmapData = theBitmap.LockBits(new Rectangle(0, 0, width, height),
                                                     ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
                 IntPtr scan0 = bitmapData.Scan0;
@@ -788,7 +793,8 @@ namespace Valvinex.Imaging
                 for (j = 0; j < height; j++)
                 {
                     k = j * pitch;
-                    hw = j * theBitmap.Width;
+                    tPtr = (byte*)scan0.ToPointer() + j * bitmapData.Stride;
+                    hw = 0;
                     for (int x = 0; x < width; x++)
                     {
                         if (isColor)

@@ -607,7 +607,8 @@ namespace LANRITOR
 
 		/// <summary>
 		/// Dark frames are taken from the raw frames of the live imager until TakeDarks reports
-		/// that the series is done.
+		/// that the series is done. Imaging starts first: the DSI re-sends its last frame when its
+		/// colour scales are set while it is not streaming.
 		/// </summary>
 		private void takeDarksMenuItem_Click(object sender, System.EventArgs e)
 		{
@@ -617,12 +618,12 @@ namespace LANRITOR
 			darks.Name = "Take Darks";
 			darks.OnStatus += new AImager.StatusHandler(ShowStatus);
 			darks.OnProcessComplete += new ProcessingCompleteHandler(darks_OnProcessComplete);
+			liveButton.Checked = true;
+			theImager.BeginImaging(true);
 			darks.InitProcess();
 			ImageProcessingCollection list = new ImageProcessingCollection("Darks");
 			list.Add(darks);
 			theImager.TheRawImageProcessorList = list;
-			liveButton.Checked = true;
-			theImager.BeginImaging(true);
 		}
 
 		private void darks_OnProcessComplete(object source, ImageEventArgs eventArgs)

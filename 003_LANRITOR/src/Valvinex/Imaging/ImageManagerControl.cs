@@ -249,11 +249,8 @@ namespace Valvinex.Imaging
 										   new Point(this.livePictureBox.ClientSize.Width, 0),
 										   new Point(0, this.livePictureBox.ClientSize.Height)
 									   };
-					// Integer division: both widths are int, so the scale is truncated before use.
-					// A 1280-wide image over a 320-wide preview gives 4, but 1000 over 320 gives
-					// 3, not 3.125. A preview wider than the image gives 0, which collapses the
-					// source rectangle.
-					this.windowScale = this.livePictureBox.Image.Width / this.previewWindow.ClientSize.Width;
+					// A 1000-wide image over a 320-wide preview gives 3.125.
+					this.windowScale = (double)this.livePictureBox.Image.Width / this.previewWindow.ClientSize.Width;
 					// Maps the box drawn on the preview window into image pixels. With scale 4, a
 					// preview box at (10,20) of size 50x40 selects image pixels (40,80) of size
 					// 200x160.
@@ -335,10 +332,9 @@ namespace Valvinex.Imaging
 										   new Point(this.CurrentPictureBox.ClientSize.Width, 0),
 										   new Point(0, this.CurrentPictureBox.ClientSize.Height)
 									   };
-					// Same truncating integer scale as the live window, measured against the
-					// preview window's width, so previewWindow must be set whenever pvwROI is
-					// non-null.
-					this.windowScale = this.CurrentPictureBox.Image.Width / this.previewWindow.ClientSize.Width;
+					// Same scale as the live window, measured against the preview window's width, so
+					// previewWindow must be set whenever pvwROI is non-null.
+					this.windowScale = (double)this.CurrentPictureBox.Image.Width / this.previewWindow.ClientSize.Width;
 					Rectangle rect = new Rectangle((int) (pvwROI.XMin * this.windowScale), (int) (this.pvwROI.YMin * this.windowScale), (int) (this.pvwROI.XSize * this.windowScale), (int) (this.pvwROI.YSize * this.windowScale));
 					GraphicsUnit pixel = GraphicsUnit.Pixel;
 					grfx.DrawImage(this.CurrentPictureBox.Image, destPara, rect, pixel);
