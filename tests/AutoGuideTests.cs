@@ -119,7 +119,7 @@ namespace Valvinex.Tests
 			int sent = s.Scope.Pulses.Count;
 			while (s.Scope.Pulses.Count == sent)
 				s.Frame(false);
-			Assert.True(s.Ag.RefX == s.Ag.Cent.XCentroid || s.Ag.RefY == s.Ag.Cent.YCentroid);
+			Assert.Equal(dx == 0 ? s.Ag.RefX : s.Ag.RefY, dx == 0 ? s.Ag.Cent.XCentroid : s.Ag.Cent.YCentroid);
 			double before = s.Miss();
 			s.Apply((Autostar.Pulse)s.Scope.Pulses[sent]);
 			Assert.True(s.Miss() < before / 2, "missed by " + s.Miss() + " from " + before);

@@ -192,7 +192,6 @@ namespace Valvinex.Tests
 			dz.Roi = roi;
 			dz.Roi2 = roi2;
 			dz.InitProcess();
-			double sum = 0;
 			for (int i = 0; i < 2; i++)
 			{
 				ValvinexImage im = TestFrames.Stars(48, 48, 5 * i, 20, 20, 200, 1.2, 20 + 12 * Math.Cos(0.3 * i), 20 + 12 * Math.Sin(0.3 * i), 200, 1.2);
@@ -202,6 +201,7 @@ namespace Valvinex.Tests
 			}
 			// Each frame's pixels share out a weight of one each, wherever they land.
 			double* w = (double*)dz.LastImage.ImageDataWei.ToPointer();
+			double sum = 0;
 			for (int i = 0; i < 96 * 96; i++)
 				sum += w[i];
 			Assert.Equal(2 * 48 * 48, sum, 6);
