@@ -331,6 +331,25 @@ namespace Valvinex.Tests
 		}
 
 		[Fact]
+		public void DrizzleStartedUntrackedGoesOnWhenGuidingStarts()
+		{
+			using (Lan l = new Lan())
+			{
+				string[] f = Frames("drizzleguide", 10, 60, 50, 0, 0);
+				FileImager fi = l.Files(f[0]);
+				l.Play(fi);
+				Box(l.Im, false, 48, 38, 72, 62);
+				Assert.Equal("Telescope not tracking;", Answer(() => l.Click("drizzleMenuItem")));
+				TelescopeControl tc = l.Get<TelescopeControl>("telescopeControl");
+				Answer(Field<Button>(tc, "checkButton").PerformClick);
+				Field<IndicatorButton>(tc, "guideButton").Checked = true;
+				Assert.True(tc.Tracking);
+				l.Play(fi, f);
+				Assert.EndsWith("Added", l.F.Text);
+			}
+		}
+
+		[Fact]
 		public void TimeLapseAlternatesTakingAndWaiting()
 		{
 			using (Lan l = new Lan())

@@ -363,7 +363,7 @@ namespace Valvinex.Imaging {
 
 			// Once the mount is within targetLimit of its goal, the next mosaic corner is sent.
 			// After all four corners, completion is raised on every such frame.
-			if ( this.scopeTrack != null && this.scopeTrack.Tracking && scopeTrack.TargetDistance < targetLimit ) {
+			if ( scopeControl && this.scopeTrack.Tracking && scopeTrack.TargetDistance < targetLimit ) {
 				if ( scopeTargetCurrent < targets.Length ) {
 					scopeTrack.SetTargetLocation(targets[scopeTargetCurrent].x, targets[scopeTargetCurrent].y);
 					scopeTargetCurrent++;
