@@ -107,6 +107,29 @@ namespace Valvinex.Tests
 			Assert.Equal(2, moves);
 		}
 
+		[Fact]
+		public void IntUpDownTakesTypedText()
+		{
+			IntUpDown u = new IntUpDown();
+			u.min = 0;
+			u.max = 100;
+			u.Value = 10;
+			int moves = 0;
+			u.OnValueChanged += delegate { moves++; };
+			TextBox box = null;
+			foreach (Control c in u.Controls)
+				if (c is TextBox)
+					box = (TextBox)c;
+			box.Text = "45";
+			Assert.Equal(45, u.Value);
+			Assert.Equal(1, moves);
+			u.UpButton();
+			Assert.Equal(46, u.Value);
+			box.Text = "500";
+			Assert.Equal(46, u.Value);
+			Assert.Equal("46", u.Text);
+		}
+
 		class ClickableIndicator : IndicatorButton
 		{
 			public void Press()

@@ -130,10 +130,11 @@ namespace Valvinex.Controls
 
         private void reDisplayImage()
         {
-            if (theImage!=null && this.redisplayHandler != null)
+            RedisplayImageHandler handler = this.redisplayHandler;
+            if (theImage!=null && handler != null)
             {
                 ImageEventArgs iea = new ImageEventArgs( this.theImage );
-                this.redisplayHandler( this, iea );
+                handler( this, iea );
             }
         }
 
@@ -162,10 +163,11 @@ namespace Valvinex.Controls
                 }
             }
 
-            if (theImage != null && redisplayHandler != null)
+            RedisplayImageHandler handler = this.redisplayHandler;
+            if (theImage != null && handler != null)
             {
                 ImageEventArgs iea = new ImageEventArgs( theImage );
-                this.redisplayHandler( this, iea );
+                handler( this, iea );
             }
         }
 
@@ -177,6 +179,8 @@ namespace Valvinex.Controls
                 {
                     components.Dispose();
                 }
+                offScreenGfx.Dispose();
+                offScreenBmp.Dispose();
             }
             base.Dispose( disposing );
         }
@@ -661,11 +665,13 @@ namespace Valvinex.Controls
                 }
                 //All done.  Just draw it in one quick blast now that all calculations have been made in memory.
                 histoGfx.DrawImageUnscaled( this.offScreenBmp, 0, 0 ); 
+                myPen.Dispose();
             }
             else 
             {
                 histoGfx.Clear( SystemColors.GrayText );
             }
+            histoGfx.Dispose();
         }
 
         private void Minimum_ValueChanged(object sender, EventArgs e)
@@ -700,10 +706,11 @@ namespace Valvinex.Controls
         private void LogCheckbox_CheckedChanged(object sender, System.EventArgs e)
         {
             CheckAutoStretch();
-            if (theImage!=null && this.redisplayHandler!=null)			
+            RedisplayImageHandler handler = this.redisplayHandler;
+            if (theImage!=null && handler!=null)			
             {
                 ImageEventArgs iea = new ImageEventArgs( theImage );
-                this.redisplayHandler( this, iea );
+                handler( this, iea );
             }
         }
 
@@ -715,10 +722,11 @@ namespace Valvinex.Controls
         private void autoStretchUpDown_ValueChanged(object sender, System.EventArgs e)
         {
             CheckAutoStretch(); 
-            if (theImage!=null && this.redisplayHandler!=null)			
+            RedisplayImageHandler handler = this.redisplayHandler;
+            if (theImage!=null && handler!=null)			
             {
                 ImageEventArgs iea = new ImageEventArgs( theImage );
-                this.redisplayHandler( this, iea );
+                handler( this, iea );
             }
         }
 
@@ -745,10 +753,11 @@ namespace Valvinex.Controls
             if (theImage!=null)
             {
                 theImage.Gamma = 1.0 + ((double)this.gammaUpDown.Value - 1 ) * 0.1;	
-                if (this.redisplayHandler!=null)
+                RedisplayImageHandler handler = this.redisplayHandler;
+                if (handler!=null)
                 {
                     ImageEventArgs iea = new ImageEventArgs( theImage );
-                    this.redisplayHandler( this, iea );
+                    handler( this, iea );
                 }
             }
         }

@@ -20,6 +20,8 @@ namespace Valvinex.Controls
         public int Value
         {
             get {
+                if (UserEdit)
+                    ValidateEditText();
                 return val;
             }
             set {
@@ -47,7 +49,7 @@ namespace Valvinex.Controls
         /// </summary>
         public override void DownButton()
         { 
-            if (val>min)
+            if (Value>min)
             {
                 Value  = val - 1;
                 if (this.valueChangedHandler!=null)
@@ -59,13 +61,30 @@ namespace Valvinex.Controls
 
         public override void UpButton()
         {
-            if (val<max)
+            if (Value<max)
             {
                 Value = val+1;
                 if (this.valueChangedHandler!=null)
                 {
                     this.valueChangedHandler( this, null );
                 }
+            }
+        }
+
+        /// <summary>
+        /// Takes typed text as the value when it is a number in range, firing OnValueChanged if
+        /// the value moves; other text is replaced by the value.
+        /// </summary>
+        protected override void ValidateEditText()
+        {
+            int typed, old = val;
+            if (Int32.TryParse(this.Text, out typed) && typed != val)
+                Value = typed;
+            if (this.Text != val.ToString())
+                this.Text = val.ToString();
+            if (val != old && this.valueChangedHandler!=null)
+            {
+                this.valueChangedHandler( this, null );
             }
         }
     }
