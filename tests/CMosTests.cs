@@ -39,6 +39,27 @@ namespace Valvinex.Tests
 		}
 
 		[Fact]
+		public void ARawProcessorThatDropsTheFrameEndsTheChain()
+		{
+			CMos cam = new CMos();
+			cam.InitImager(null);
+			Drops raw = new Drops { Drop = true };
+			Drops after = new Drops();
+			cam.TheRawImageProcessorList = new ArrayList { raw };
+			cam.TheImageProcessorList = new ArrayList { after };
+			int sent = 0;
+			cam.OnNewImage += delegate { sent++; };
+			cam.BeginImaging(true);
+			for (int i = 0; i < 100 && raw.Frames < 3; i++)
+				Thread.Sleep(50);
+			Assert.Equal(AImager.ErrorCode.NoError, cam.AbortImaging());
+			Assert.True(raw.Frames >= 3);
+			Assert.Equal(0, after.Frames + after.Nulls);
+			Assert.Equal(0, sent);
+			cam.Dispose();
+		}
+
+		[Fact]
 		public void ControlsMapThroughTheDriverRanges()
 		{
 			CMos cam = new CMos();
@@ -61,6 +82,27 @@ namespace Valvinex.Tests
 			CMos cam = new CMos();
 			Assert.True(cam.Ready);
 			Assert.Matches(@"^Ver:1 Rev:\d+ On:\S.* What:\S", cam.Version);
+		}
+	}
+
+	// A processor that counts the frames it is given, null ones apart, and drops each one if asked.
+	class Drops : IImageProcessable
+	{
+		public event RedisplayImageHandler OnRedisplay;
+		public event ProcessingCompleteHandler OnProcessComplete;
+		public event AImager.StatusHandler OnStatus;
+		public bool Drop;
+		public int Frames, Nulls;
+		public ValvinexImage LastImage { get { return null; } }
+		public int InitProcess() { return 0; }
+		public void ProcessImage(ref ValvinexImage image, ROI roi)
+		{
+			if (image == null)
+				Nulls++;
+			else
+				Frames++;
+			if (Drop)
+				image = null;
 		}
 	}
 }

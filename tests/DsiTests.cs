@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -82,6 +83,40 @@ namespace Valvinex.Tests
 		}
 
 		[Fact]
+		public void ARawProcessorThatDropsTheFrameEndsTheChain()
+		{
+			DSI cam = Open("drop", null);
+			Drops raw = new Drops { Drop = true };
+			Drops after = new Drops();
+			cam.TheRawImageProcessorList = new ArrayList { raw };
+			cam.TheImageProcessorList = new ArrayList { after };
+			int sent = 0;
+			cam.OnNewImage += delegate { sent++; };
+			cam.BeginImaging(false);
+			Assert.True(Get<Thread>(cam, "myThread").Join(5000));
+			Assert.Equal(1, raw.Frames);
+			Assert.Equal(0, after.Frames + after.Nulls);
+			Assert.Equal(0, sent);
+			Assert.Equal(AImager.ErrorCode.NoError, cam.AbortImaging());
+			cam.Dispose();
+		}
+
+		[Fact]
+		public void ReconnectOpensTheDeviceAgain()
+		{
+			DSI cam = Open("reconnect", null);
+			cam.disconnect();
+			Assert.Equal(AImager.ErrorCode.NoError, cam.InitImager("reconnect"));
+			Assert.True(cam.dsi.DeviceReady);
+			int sent = 0;
+			cam.OnNewImage += delegate { sent++; };
+			cam.BeginImaging(false);
+			Assert.True(Get<Thread>(cam, "myThread").Join(5000));
+			Assert.Equal(1, sent);
+			cam.Dispose();
+		}
+
+		[Fact]
 		public void EepromKeepsSerialCcdAndName()
 		{
 			DSI cam = Open("eeprom", null);
@@ -132,6 +167,41 @@ namespace Valvinex.Tests
 			// Every change recoloured the stopped frame and sent it again.
 			Assert.True(sent > 4);
 			dlg.Close();
+			cam.Dispose();
+		}
+
+		[Fact]
+		public void ColourBalanceFollowsTheValueAndWaitsForAFrame()
+		{
+			DSI cam = Open("balance", null);
+			int sent = 0, balanced = 0;
+			cam.OnNewImage += delegate { sent++; };
+			cam.OnColorBalChange += delegate { balanced++; };
+			// Asked before any frame, the balance is made on the first one.
+			cam.ColorBalNextImage = true;
+			cam.BeginImaging(false);
+			Assert.True(Get<Thread>(cam, "myThread").Join(5000));
+			Assert.Equal(1, sent);
+			Assert.Equal(1, balanced);
+			Assert.True(cam.RedGreenScl > 1);
+			// Once stopped, false neither rebalances nor sends the frame again.
+			cam.ColorBalNextImage = false;
+			Assert.Equal(1, sent);
+			cam.Dispose();
+		}
+
+		[Fact]
+		public void ControlDialogOpensAgainAfterItIsClosed()
+		{
+			DSI cam = Open("dialog-again", null);
+			cam.ControlDialog(null);
+			DSIControlDialog first = Get<DSIControlDialog>(cam, "cntlDlg");
+			first.Close();
+			cam.ControlDialog(null);
+			DSIControlDialog second = Get<DSIControlDialog>(cam, "cntlDlg");
+			Assert.NotSame(first, second);
+			Assert.True(second.Visible);
+			second.Close();
 			cam.Dispose();
 		}
 

@@ -209,6 +209,33 @@ namespace Valvinex.Tests
 			Assert.Equal(dir + "\\b.fts", fi.CurrentImageName);
 		}
 
+		[Fact]
+		public void FileImagerSendsNoFrameThatARawProcessorDrops()
+		{
+			string dir = Dir("drop");
+			Picture().Save(dir.Replace('\\', '/') + "/a.png", ImageFormat.Png);
+			FileImager fi = new FileImager();
+			fi.InitImager(null);
+			fi.FileList = new string[] { dir + "\\a.png" };
+			Drops raw = new Drops { Drop = true };
+			Drops after = new Drops();
+			fi.TheRawImageProcessorList = new ArrayList { raw };
+			fi.TheImageProcessorList = new ArrayList { after };
+			List<string> got = new List<string>();
+			ManualResetEvent end = new ManualResetEvent(false);
+			fi.OnNewImage += delegate(object s, ImageEventArgs e)
+			{
+				got.Add(e == null ? "end" : "frame");
+				if (e == null)
+					end.Set();
+			};
+			fi.BeginImaging(false);
+			Assert.True(end.WaitOne(5000));
+			Assert.Equal(1, raw.Frames);
+			Assert.Equal(0, after.Frames + after.Nulls);
+			Assert.Equal(new string[] { "end" }, got.ToArray());
+		}
+
 		[Theory]
 		[InlineData("frame_0012", "frame_R0012", "frame_B0012")]
 		[InlineData("ab-12", "abR-12", "abB-12")]

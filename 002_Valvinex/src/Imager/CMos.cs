@@ -183,8 +183,8 @@ namespace Valvinex.Imager
         {
             get
             {
-                // Throws before the first frame arrives, because currentImage is still null.
-                return currentImage[cI];
+                // Null before the first frame arrives, because currentImage is still null.
+                return currentImage == null ? null : currentImage[cI];
             }
         }
 
@@ -273,8 +273,9 @@ namespace Valvinex.Imager
 						out val ,out auto);
                     // Inverse of the setter mapping: a raw value equal to the range minimum reads
                     // back as 0 and the maximum as 1. Before InitImager fills gainOs and gainFac
-                    // both are zero, so this divides by zero.
-                    gain = (val - gainOs) / gainFac;
+                    // both are zero, so this divides by zero. A failed query keeps the last gain.
+                    if (success)
+                        gain = (val - gainOs) / gainFac;
 				}
                 return gain;
 			}
@@ -305,7 +306,8 @@ namespace Valvinex.Imager
 					CallGetImagerControl(ref success, (uint)CMos.Control.Offset,
 						out val,out auto);
                     // Same inverse mapping as Gain, using the Offset range read in InitImager.
-                    offset = (val - offsetOs) / offsetFac;
+                    if (success)
+                        offset = (val - offsetOs) / offsetFac;
 				}
                 return offset;
 			}
@@ -445,6 +447,8 @@ namespace Valvinex.Imager
                                     }
                                 }
                             }
+                        if (image == null)
+                            continue;
                         if (Mono)
                             currentImage[cI].IsColor = false;
                         // dark sub

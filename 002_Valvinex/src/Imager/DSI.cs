@@ -103,7 +103,7 @@ namespace Valvinex.Imager
         private void CloseImager()
         {
             // Errors from closing the device are shown to the user and not passed on. The dsi
-            // field is not set to null afterwards.
+            // field is set to null afterwards, so InitImager opens the device again.
             if (dsi != null)
             {
                 try
@@ -115,6 +115,7 @@ namespace Valvinex.Imager
                 {
                     MessageBox.Show(e.ToString());
                 }
+                dsi = null;
             }
         }
         #endregion
@@ -161,8 +162,8 @@ namespace Valvinex.Imager
         // PopUp the imager specific controls
         public override void ControlDialog(Form parent)
         {
-            // The dialog is created once and reused on later calls.
-            if (cntlDlg == null)
+            // The dialog is created once and reused on later calls until it is closed.
+            if (cntlDlg == null || cntlDlg.IsDisposed)
             {
                 cntlDlg = new DSIControlDialog();
                 cntlDlg.Owner = parent;
@@ -179,9 +180,9 @@ namespace Valvinex.Imager
         {
             get
             {
-                // This throws if no frame has been captured yet, because the buffers are created
-                // on the first frame.
-                return (currentImage[cI]);
+                // Null until the first frame is captured, because the buffers are created on the
+                // first frame.
+                return (currentImage == null ? null : currentImage[cI]);
             }
         }
         //
@@ -321,9 +322,10 @@ namespace Valvinex.Imager
             }
             set
             {
-                // While streaming, the imaging thread applies the balance to the next two frames.
-                // Once stopped, the last stored frame is rebalanced and sent again at once.
-                if (myThread.IsAlive)
+                // While streaming, or before any frame, the imaging thread applies the balance to
+                // the next frame. Once stopped, setting true rebalances the last stored frame and
+                // sends it again at once.
+                if (myThread.IsAlive || !value || strchImg == null)
                 {
                     colorBalNextImage = value;
                     colorBalNextImageCnt = 2;
@@ -793,19 +795,6 @@ namespace Valvinex.Imager
                             hiStretch = (double)65535.0;
                             gamma = 1.0;
                         }
-                        else
-                        {
-                            // The two buffers alternate. CurrentImage keeps returning the finished
-                            // frame while the other buffer is being filled.
-                            if (cI == 0)
-                            {
-                                cI = 1;
-                            }
-                            else
-                            {
-                                cI = 0;
-                            }
-                        }
                         //
                         // Setup the strech buffer image
                         //
@@ -897,18 +886,20 @@ namespace Valvinex.Imager
                                 {
                                     iip.ProcessImage(ref nextImage, null);
                                     // A processor may set the image to null to stop the chain. The
-                                    // reference is then replaced by the current buffer below.
+                                    // frame is then dropped.
                                     if (nextImage == null)
                                         break;
                                 }
                             }
 
                         }
+                        if (nextImage == null)
+                            continue;
                         // The stats are carried from the work buffer to the display buffer before
                         // the buffer reference is swapped.
-                        currentImage[cI].theStats = nextImage.theStats;
+                        currentImage[(cI + 1) % 2].theStats = nextImage.theStats;
 
-                        nextImage = currentImage[cI];
+                        nextImage = currentImage[(cI + 1) % 2];
                         nextImage.LoStretch = loStretch;
                         nextImage.HiStretch = hiStretch;
                         nextImage.Gamma = gamma;
@@ -941,6 +932,16 @@ namespace Valvinex.Imager
 
                         }
 
+                        // The two buffers alternate. CurrentImage keeps returning the finished
+                        // frame while the other buffer is being filled.
+                        if (cI == 0)
+                        {
+                            cI = 1;
+                        }
+                        else
+                        {
+                            cI = 0;
+                        }
                         // After an abort, no frame is sent, so listeners never receive a
                         // half-processed image.
                         if (!abort)

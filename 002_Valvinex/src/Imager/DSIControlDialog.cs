@@ -46,9 +46,11 @@ namespace Valvinex.Imager {
 		public DSI DsiImager {
 			get { return dsiImager; }
 			set {
+				if (dsiImager != null)
+					dsiImager.OnColorBalChange -= new DSI.ColorBalHandler(dsiImager_OnColorBalChange);
 				dsiImager = value;
 				// Subscribing lets the sliders follow scales that the imager sets itself, for
-				// example after an auto balance.
+				// example after an auto balance; the handler is removed again at Dispose.
 				dsiImager.OnColorBalChange +=
 					new DSI.ColorBalHandler(dsiImager_OnColorBalChange);
 				if (dsiImager.ColorAlg ==
@@ -93,6 +95,8 @@ namespace Valvinex.Imager {
 		{
 			if( disposing )
 			{
+				if(dsiImager != null)
+					dsiImager.OnColorBalChange -= new DSI.ColorBalHandler(dsiImager_OnColorBalChange);
 				if(components != null)
 				{
 					components.Dispose();

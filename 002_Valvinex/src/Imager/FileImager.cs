@@ -74,8 +74,8 @@ namespace Valvinex.Imager {
                     currentImage.HiStretch = this.hiStretch;
                     currentImage.Gamma = this.gamma;
                 }
-                // Processors take the image by ref and may replace it. A null result ends that
-                // chain.
+                // Processors take the image by ref and may replace it. A null result ends the
+                // chain, and the frame is not sent.
                 ValvinexImage newImage = currentImage;
                 if (TheRawImageProcessorList != null &&
                     !abort) {
@@ -89,7 +89,7 @@ namespace Valvinex.Imager {
                         }
                     }
                 }
-                if (TheImageProcessorList != null &&
+                if (TheImageProcessorList != null && newImage != null &&
                     // Don't let processing algorithms get changed while we're using them
                     !abort) {
                     lock (this) {
@@ -102,7 +102,7 @@ namespace Valvinex.Imager {
                     }
                 }
                 // Abort is checked after processing, so a frame that was aborted is never sent.
-                if (!abort) {
+                if (!abort && newImage != null) {
                     ImageEventArgs iea = new ImageEventArgs(newImage);
                     this.SendOnNewImage(this, iea);
                 }
