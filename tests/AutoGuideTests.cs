@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 using System.Windows.Forms;
 using DigitalSkyImaging;
@@ -178,7 +179,17 @@ namespace Valvinex.Tests
 			ag.TheScope.ProdStr = product;
 			ag.TheScope.VerStr = version;
 			string caption;
-			Assert.Equal(ok, closingBox(ag.CheckTelescope, out caption));
+			// The version reads the same under a culture that writes a decimal comma.
+			CultureInfo was = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				Assert.Equal(ok, closingBox(ag.CheckTelescope, out caption));
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = was;
+			}
 			Assert.Equal(box, caption);
 			Assert.True(ag.TheScope.Connected);
 		}

@@ -70,6 +70,20 @@ namespace Valvinex.Tests
 		}
 
 		[Fact]
+		public unsafe void StatsReadSwappedBytesThroughout()
+		{
+			// 256 and 768 are 1 and 3 with their two bytes swapped.
+			ValvinexImage im = new ValvinexImage(4, 2, 4);
+			for (int i = 0; i < 8; i++)
+				((double*)im.ImageData.ToPointer())[i] = i < 4 ? 256 : 768;
+			im.ByteSwap = true;
+			Stats st = new Stats();
+			st.ProcessImage(ref im, null);
+			Assert.Equal(new double[] { 3, 1, 2 }, new double[] { st.MaxValue, st.MinValue, st.Avg });
+			Assert.Equal(Math.Sqrt(8 / 7.0), st.StdDev, 9);
+		}
+
+		[Fact]
 		public void CentroidFindsStarInRegion()
 		{
 			ValvinexImage im = TestFrames.Stars(48, 32, 0, 21.3, 14.6, 200, 1.5, 40, 8, 200, 1.5);
@@ -106,15 +120,23 @@ namespace Valvinex.Tests
 			return f;
 		}
 
-		[Fact]
-		public void ShftAndCombStacksOntoReference()
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void ShftAndCombStacksOntoReference(bool ownBox)
 		{
-			ShftAndComb sac = new ShftAndComb(new ROI(8, 8, 33, 33, 48, 48));
+			// Without a box of its own it follows the shared centroid the image manager measures.
+			ROI roi = new ROI(8, 8, 33, 33, 48, 48);
+			Centroid cent = new Centroid();
+			ShftAndComb sac = ownBox ? new ShftAndComb(new ROI(8, 8, 33, 33, 48, 48)) : new ShftAndComb();
+			if (!ownBox)
+				sac.Cent = cent;
 			sac.Quality = 0;
 			ValvinexImage im = null;
 			foreach (ValvinexImage f in shiftedFrames())
 			{
 				im = f;
+				cent.ProcessImage(ref im, roi);
 				sac.ProcessImage(ref im, null);
 			}
 			Assert.Equal(3, sac.ImageCount);
@@ -142,8 +164,10 @@ namespace Valvinex.Tests
 			}
 		}
 
-		[Fact]
-		public void DrizzleCombinesIntoCanvas()
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void DrizzleCombinesIntoCanvas(bool withBox)
 		{
 			Drizzle dz = new Drizzle();
 			dz.Scale = 1;
@@ -153,7 +177,8 @@ namespace Valvinex.Tests
 			Centroid cent = new Centroid();
 			ROI roi = new ROI(8, 8, 33, 33, 48, 48);
 			dz.Cent = cent;
-			dz.Roi = roi;
+			if (withBox)
+				dz.Roi = roi;
 			Assert.Equal(0, dz.InitProcess());
 			int peak = -1;
 			double first = 0;
@@ -162,7 +187,7 @@ namespace Valvinex.Tests
 				// The image manager measures the shared centroid before its chains run.
 				ValvinexImage im = f;
 				cent.ProcessImage(ref im, roi);
-				dz.ProcessImage(ref im, roi);
+				dz.ProcessImage(ref im, withBox ? roi : null);
 				Assert.Same(dz.LastImage, im);
 				if (peak < 0)
 				{
@@ -174,6 +199,8 @@ namespace Valvinex.Tests
 			Assert.Equal(2, dz.LastImage.theStats.Exposure);
 			Assert.Equal(96, dz.LastImage.Width);
 			Assert.Equal(96, dz.LastImage.Height);
+			// The reference star, at (20, 20) of the frames, lands at (45, 45) of the canvas, box or not.
+			Assert.Equal(45 + 45 * 96, peak);
 			Assert.Equal(peak, TestFrames.MaxAt(dz.LastImage));
 			Assert.True(TestFrames.At(dz.LastImage, peak % 96, peak / 96) > 0.8 * first);
 		}
@@ -191,10 +218,12 @@ namespace Valvinex.Tests
 			dz.Cent2 = new Centroid();
 			dz.Roi = roi;
 			dz.Roi2 = roi2;
-			dz.InitProcess();
-			for (int i = 0; i < 2; i++)
+			// The run is started twice; the second starts from an empty canvas.
+			for (int i = 0; i < 4; i++)
 			{
-				ValvinexImage im = TestFrames.Stars(48, 48, 5 * i, 20, 20, 200, 1.2, 20 + 12 * Math.Cos(0.3 * i), 20 + 12 * Math.Sin(0.3 * i), 200, 1.2);
+				if (i % 2 == 0)
+					dz.InitProcess();
+				ValvinexImage im = TestFrames.Stars(48, 48, 5 * i, 20, 20, 200, 1.2, 20 + 12 * Math.Cos(0.3 * (i % 2)), 20 + 12 * Math.Sin(0.3 * (i % 2)), 200, 1.2);
 				dz.Cent.ProcessImage(ref im, roi);
 				dz.Cent2.ProcessImage(ref im, roi2);
 				dz.ProcessImage(ref im, roi);

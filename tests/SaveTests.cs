@@ -67,6 +67,11 @@ namespace Valvinex.Tests
 			Assert.Equal("m1-2", cs.FileName);
 			Assert.Same(f, cs.LastImage);
 			Assert.Equal(7, Px(new ValvinexImage(ImageDir("cont") + "m1-2.fts"), 31));
+			// Without numbers the frames go to the plain name.
+			ContinSave plain = new ContinSave("SaveTests\\cont\\p", ValvinexImage.FileType.Fits3P, false, true);
+			plain.ProcessImage(ref f, null);
+			Assert.True(File.Exists(ImageDir("cont") + "p.fts"));
+			Assert.Equal("p", plain.FileName);
 		}
 
 		[Fact]
@@ -141,6 +146,12 @@ namespace Valvinex.Tests
 			}
 			// Frames under one second are left alone.
 			Assert.Equal(new double[] { 90, 60, 90, 100 }, got);
+			// So is a frame of another size than the darks, at an exposure already subtracted.
+			ValvinexImage small = new ValvinexImage(8, 2, 8);
+			small.math(ValvinexImage.mathType.Copy, 100);
+			small.theStats.Exposure = 2.5;
+			ds.ProcessImage(ref small, null);
+			Assert.Equal(100, Px(small, 9));
 		}
 
 		[Fact]

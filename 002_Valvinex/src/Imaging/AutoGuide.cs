@@ -717,7 +717,7 @@ namespace Valvinex.Imaging
             {
                 try
                 {
-                    if (Double.Parse(theScope.VerStr.Substring(0, 3)) < 1.7)
+                    if (Double.Parse(theScope.VerStr.Substring(0, 3), System.Globalization.CultureInfo.InvariantCulture) < 1.7)
                     {
                         MessageBox.Show("Version " + theScope.VerStr.TrimEnd('#') + " doesn't support autoguide. Upgrade to 1.7e or greater", "Error");
                         return false;

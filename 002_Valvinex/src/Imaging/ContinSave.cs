@@ -31,8 +31,6 @@ namespace Valvinex.Imaging
         // *********      CONSTRUCTORS    *********
         public ContinSave(string fileName, Valvinex.Imaging.ValvinexImage.FileType ft, bool ow)
         {
-            // The constructor sets noNumber only after InitProcess has run, so the number search
-            // always happens here and the noNum argument does not affect it.
             rootName = fileName;
             FileType = ft;
             OverWrite = ow;
@@ -46,8 +44,8 @@ namespace Valvinex.Imaging
             FileType = ft;
             OverWrite = ow;
             userSettings = new UserSettings();
-            InitProcess();
             noNumber = noNum;
+            InitProcess();
         }
         // *********      Public Functions    *********
         int num = 0;
@@ -77,7 +75,7 @@ namespace Valvinex.Imaging
             modNum = "";
                  if(noNumber == false)
                      FindFileNum();
-                if(OverWrite == false)
+                if(OverWrite == false && noNumber == false)
                 {
                     // Without overwrite, the free number becomes a fixed prefix. For example, root
                     // "M42" with files M42_1 and M42_2 present gives "M42 3-", and frames then

@@ -69,7 +69,7 @@ namespace Valvinex.Imaging
                         x = f.Name.IndexOf("Dark");
                     // Expects the five characters after "Dark" to be the exposure, e.g.
                     // "Dark002.5.fits" gives 2.5 s. A shorter name throws
-                    // ArgumentOutOfRangeException, which is not caught here.
+                    // ArgumentOutOfRangeException, caught below as a bad number is.
                     string tExp = f.Name.Substring(x + 4, 5);
 
                     double val = Double.Parse(tExp);
@@ -101,7 +101,7 @@ namespace Valvinex.Imaging
                 else
                     DarkFrame = null;
             }
-            catch (FormatException)
+            catch (Exception e) when (e is FormatException || e is ArgumentOutOfRangeException)
             {
                 MessageBox.Show("Turn off Dark Sub and Take new dark frames", "Dark Frame Load Error");
                 DarkFrame = null;
@@ -115,7 +115,8 @@ namespace Valvinex.Imaging
                 return;
 
             lastImage = image;
-            if (DarkFrame == null || image.theStats.Exposure != DarkFrame.theStats.Exposure)
+            if (DarkFrame == null || image.theStats.Exposure != DarkFrame.theStats.Exposure ||
+                image.Width != DarkFrame.Width || image.Height != DarkFrame.Height)
             {
                 FindDarkFrame(image.theStats.Exposure);
             }

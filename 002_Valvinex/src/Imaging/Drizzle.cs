@@ -303,8 +303,9 @@ namespace Valvinex.Imaging {
 			if ( imageCount == 0 ) {
 
 				// The combined canvas is the input size times mosaicScale / scale. For example,
-				// 640 × 3 / 1 = 1920. It is only reallocated when the size changes, so restarting
-				// at the same size keeps the existing buffer.
+				// 640 × 3 / 1 = 1920. It is only reallocated when the size changes; restarting at
+				// the same size keeps the existing buffer, cleared of the last run's pixels and
+				// weights.
 				int sWidth = (int)System.Math.Round(image.Width * mosaicScale / scale);
 				int sHeight = (int)System.Math.Round(image.Height * mosaicScale / scale);
 
@@ -320,11 +321,14 @@ namespace Valvinex.Imaging {
 					combineImage.LoStretch = image.LoStretch;
 					combineImage.Gamma = image.Gamma;
 				}
+				combineImage.math(ValvinexImage.mathType.Copy, 0);
 
 				// Reference star positions, and the angle between the two stars, are taken only
 				// from the first frame of a run. Every later frame is aligned to them.
-				if ( this.roi != null ) {
-					centroid.ProcessImage(ref image, roi);
+				if ( this.roi != null || centroid != null ) {
+					if ( this.roi != null ) {
+						centroid.ProcessImage(ref image, roi);
+					}
 					refX = centroid.XCentroid;
 					refY = centroid.YCentroid;
 					// calculate angle between roi and roi 2

@@ -171,11 +171,12 @@ namespace Valvinex.Imaging
 					displayImage.LoStretch = image.LoStretch;
 					displayImage.Gamma = image.Gamma;
 				}
-				if( roi != null )
+				if( roi != null || centroid != null )
 				{
 					if( centroid == null )
 						centroid = new Centroid();
-					centroid.ProcessImage(ref image,roi);
+					if( roi != null )
+						centroid.ProcessImage(ref image,roi);
 					refX = centroid.XCentroid;
 					refY = centroid.YCentroid;
 				}

@@ -94,7 +94,10 @@ namespace Valvinex.Imaging
 						// them, so the check never removes a pixel here.
 						if( roi == null || roi.IsWithin(x,y) )
 						{
-							value = (UInt32)pPixel[x+yPitch];
+							if( image.ByteSwap == true )
+								value = (UInt32)((((UInt16)pPixel[x+yPitch]) & 0xFF) << 8 | ((((UInt16)pPixel[x+yPitch]) & 0xFF00) >> 8));
+							else
+								value = (UInt32)pPixel[x+yPitch];
 							if( value > maxValue )
 								maxValue = (int)value;
 							if( value < minValue )
@@ -113,8 +116,6 @@ namespace Valvinex.Imaging
 					{
 						if( roi == null || roi.IsWithin(x,y) )
 						{
-							// Only this pass honours ByteSwap, so max, min and mean come from raw
-							// values while the deviation uses swapped ones.
 							if( image.ByteSwap == true )
 							{
 								value = (UInt32)((((UInt16)pPixel[x+yPitch]) & 0xFF) << 8 | ((((UInt16)pPixel[x+yPitch]) & 0xFF00) >> 8));

@@ -859,7 +859,11 @@ namespace Valvinex.Imaging
 			// stride of width * 4 and converts back on UnlockBits. Only the bitmap is written; the
 			// double buffers keep their old contents.
 			if (theBitmap == null || theBitmap.Width != width || theBitmap.Height != height)
+			{
+				if (theBitmap != null)
+					theBitmap.Dispose();
 				theBitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+			}
 			BitmapData bitmapData = theBitmap.LockBits(new Rectangle(0, 0, width, height),
 												ImageLockMode.ReadWrite, PixelFormat.Format32bppRgb);
 
@@ -1027,7 +1031,7 @@ namespace Valvinex.Imaging
 					end = mName.Length - 1;
 				String num = mName.Substring(end+1);
 				mName = mName.Substring(0, end+1);
-				mName = mPath + "\\" + mName;
+				mName = System.IO.Path.Combine(mPath, mName);
 
 				// Each later channel is written only if the previous one succeeded, and the first
 				// error code is returned.
@@ -1178,6 +1182,7 @@ namespace Valvinex.Imaging
             TmpFits.CallFitsGetImgParam(out bitPix, out naXis, out x, out y, out n);
             if (TmpFits.Stat != 0)
             {
+                TmpFits.CallFitsCloseFile();
                 isValid = false;
                 mErrorMessage = "Invalid FITS Header Parameters";
                 width = pitch = height = 0;
@@ -1649,9 +1654,9 @@ namespace Valvinex.Imaging
             double* tmpBlue = null;
             double* tmpRaw = null;
             double redSum = 0, greenSum = 0, blueSum = 0, balCount = 0;
-            // The 3x3 neighbour offsets use Width as the row stride and are built only on the
-            // first call, so later calls keep the offsets of the first Width.
-            if (adjPix == null)
+            // The 3x3 neighbour offsets use Width as the row stride and are rebuilt when Width
+            // changes.
+            if (adjPix == null || adjPix[1] != -Width)
                 adjPix = new int[] {-(Width + 1), -Width, -(Width - 1), -1, 0, 1, Width - 1, Width, Width + 1};
             if (imageData == IntPtr.Zero) initImageData();
             if (isColor)
@@ -1785,7 +1790,7 @@ namespace Valvinex.Imaging
                                     if (x == 0 && (zz == 0 || zz == 3 || zz == 6))
                                     {
                                     }
-                                    else if (x == width && (zz == 2 || zz == 5 || zz == 8))
+                                    else if (x == width - 1 && (zz == 2 || zz == 5 || zz == 8))
                                     {
                                     }
                                     else 
@@ -2184,7 +2189,7 @@ namespace Valvinex.Imaging
             {
                 string[] TmpC = TmpK.Split(new char[] { '=', '\'', '/' });
                 if (TmpC.Length > 1)
-                    TmpO = Convert.ToDouble(TmpC[1]);
+                    TmpO = Convert.ToDouble(TmpC[1], System.Globalization.CultureInfo.InvariantCulture);
             }
             return TmpO;
         }
