@@ -279,6 +279,64 @@ namespace Valvinex.Tests
 			}
 		}
 
+		// A step that keeps a copy of the first frame; from the second on it holds the frame a while
+		// under the frame's lock as it adds it onto the copy and halves that, as the stack does, then
+		// passes the copy on or drops the frame.
+		class SlowStep : IImageProcessable
+		{
+			public event RedisplayImageHandler OnRedisplay;
+			public event ProcessingCompleteHandler OnProcessComplete;
+			public event AImager.StatusHandler OnStatus;
+			public bool Drop;
+			public ManualResetEvent Holding = new ManualResetEvent(false);
+			public ValvinexImage LastImage { get; set; }
+			public int InitProcess() { return 0; }
+			public void ProcessImage(ref ValvinexImage image, ROI roi)
+			{
+				if (LastImage == null)
+					image = LastImage = new ValvinexImage(image);
+				else
+					lock (image)
+					{
+						LastImage.math(ValvinexImage.mathType.Add, image, 0, 0);
+						Holding.Set();
+						Thread.Sleep(300);
+						LastImage.math(ValvinexImage.mathType.Div, 2);
+						image = Drop ? null : LastImage;
+					}
+			}
+		}
+
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void TakeTabAndStopWaitForTheChainsOnAFrame(bool drop)
+		{
+			using (Lan l = new Lan())
+			{
+				SlowStep step = new SlowStep();
+				step.Drop = drop;
+				l.Im.preProcAdd(step);
+				l.Get<TextBox>("objectTextBox").Text = "LanSlow";
+				FileImager fi = l.Files(Frames("slow", 2, 50, 40, 0, 0));
+				l.Click("takeMenuItem");
+				// The first frame's display is still queued while the chains are on the second; a kept
+				// frame is also stopped then.
+				Assert.True(step.Holding.WaitOne(10000));
+				if (drop)
+				{
+					// The tab never shows the frame that they drop.
+					Assert.True(Pump(() => !fi.Live));
+					Assert.Null(l.Im.CurrentPictureBox.Image);
+				}
+				l.Click("stopMenuItem");
+				Assert.True(Pump(() => !fi.Live));
+				// The stopped tab keeps the step's mean of the two frames, its sky 10.
+				ValvinexImage kept = Field<ValvinexImageCollection>(l.Im, "pics")[l.Get<TabControl>("images").SelectedTab.Name];
+				Assert.Equal(10, TestFrames.At(kept, 100, 60));
+			}
+		}
+
 		[Fact]
 		public void SaveOfTheCaptureTabKeepsTheCamerasHeader()
 		{

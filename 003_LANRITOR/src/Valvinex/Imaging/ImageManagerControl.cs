@@ -591,29 +591,34 @@ namespace Valvinex.Imaging
 			}
 
 
-			if (this.currentImage != null && this.TakingImage)
+			// Under the frame handler's lock, so the chains are not running on currentImage. The
+			// handler only queues this, so it never waits on this thread while it holds the lock.
+			lock(this)
 			{
-				if (this.CurrentPictureBox.Image != null)
+				if (this.currentImage != null && this.TakingImage)
 				{
-					// The previous bitmap is disposed before replacing it, and the frame is copied
-					// into a new Bitmap so the tab does not share the frame's bitmap.
-					this.CurrentPictureBox.Image.Dispose();
+					if (this.CurrentPictureBox.Image != null)
+					{
+						// The previous bitmap is disposed before replacing it, and the frame is copied
+						// into a new Bitmap so the tab does not share the frame's bitmap.
+						this.CurrentPictureBox.Image.Dispose();
+					}
+
+					this.CurrentPictureBox.Image= new Bitmap(currentImage.TheBitmap);
+					this.CurrentPictureBox.Size = new System.Drawing.Size(currentImage.Width,currentImage.Height);
+
+					// Assumes the last entry of the capture list is a ContinSave. A cast to a
+					// different type throws here, so the null check only covers a null entry.
+					ContinSave contin = (ContinSave)takeImageProcessorList[takeImageProcessorList.Count - 1];
+					if (contin != null)
+					{
+						CurrentImageTab.Font = new Font(CurrentImageTab.Font, CurrentImageTab.Font.Style | FontStyle.Bold);
+						this.CurrentImageTab.Title = contin.FileName;
+					}
 				}
 
-				this.CurrentPictureBox.Image= new Bitmap(currentImage.TheBitmap);
-				this.CurrentPictureBox.Size = new System.Drawing.Size(currentImage.Width,currentImage.Height);
-
-				// Assumes the last entry of the capture list is a ContinSave. A cast to a
-				// different type throws here, so the null check only covers a null entry.
-				ContinSave contin = (ContinSave)takeImageProcessorList[takeImageProcessorList.Count - 1];
-				if (contin != null)
-				{
-					CurrentImageTab.Font = new Font(CurrentImageTab.Font, CurrentImageTab.Font.Style | FontStyle.Bold);
-					this.CurrentImageTab.Title = contin.FileName;
-				}
+				this.livePictureBox.Image = theImager.CurrentImage.TheBitmap;
 			}
-
-			this.livePictureBox.Image = theImager.CurrentImage.TheBitmap;
 		}
 
 		public ArrayList TakeImageProcessorList
@@ -719,9 +724,9 @@ namespace Valvinex.Imaging
 			else
 				liveSelected = false;
 
-			// Compares against the tab's Name, whereas DoesControl compares against its Title. The
-			// two match only after StopTakingImage copies Title into Name.
-			if (TakingImage && (selectedImage == CurrentImageTab.Name))
+			// The capture tab goes by its Name or, as DoesControl takes it, by its Title, which
+			// AssignImage sets to the file name of each frame.
+			if (TakingImage && (selectedImage == CurrentImageTab.Name || selectedImage == CurrentImageTab.Title))
 				currentImageSelected = true;
 			else
 				currentImageSelected = false;
@@ -777,13 +782,13 @@ namespace Valvinex.Imaging
 			lock(this)
 			{
 				liveSelected = false;
+				iProc.OnRedisplay -= new RedisplayImageHandler(OnRedisplayHandler);
 
 				if (theImageProcessorList == null)
 				{
 					return;
 				}
 				theImageProcessorList.Remove(iProc);
-				iProc.OnRedisplay -= new RedisplayImageHandler(OnRedisplayHandler);
 			}
 		}
 
@@ -888,7 +893,7 @@ namespace Valvinex.Imaging
 			if (pic != null)
 				ImageTab.Size = new System.Drawing.Size(pic.Width + 80,pic.Height);
 			else   
-				pictureBox.Size = new System.Drawing.Size(720,480);
+				ImageTab.Size = new System.Drawing.Size(720,480);
 			ImageTab.TabIndex = 0;
 			ImageTab.Title = ObjName;
 			ImageTab.AutoScroll = true;
@@ -942,9 +947,11 @@ namespace Valvinex.Imaging
 			CurrentImageTab.Font = defFont;
 			if (lastCurrentImage != null)
 			{
-				// The last processed frame is copied so that the stored image does not share a
-				// bitmap with the capture path.
-				ValvinexImage pic = new ValvinexImage(lastCurrentImage);
+				// The last processed frame is copied, under the frame handler's lock so that no
+				// chain is rewriting it, and the stored image does not share a bitmap with the
+				// capture path.
+				ValvinexImage pic;
+				lock(this) pic = new ValvinexImage(lastCurrentImage);
 				// Renames the tab to its title so it can be found under the same key used for pics
 				// and pBoxes.
 				this.CurrentImageTab.Name = this.CurrentImageTab.Title;
