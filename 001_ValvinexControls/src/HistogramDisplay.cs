@@ -163,12 +163,7 @@ namespace Valvinex.Controls
                 }
             }
 
-            RedisplayImageHandler handler = this.redisplayHandler;
-            if (theImage != null && handler != null)
-            {
-                ImageEventArgs iea = new ImageEventArgs( theImage );
-                handler( this, iea );
-            }
+            reDisplayImage();
         }
 
         protected override void Dispose( bool disposing )
@@ -706,12 +701,7 @@ namespace Valvinex.Controls
         private void LogCheckbox_CheckedChanged(object sender, System.EventArgs e)
         {
             CheckAutoStretch();
-            RedisplayImageHandler handler = this.redisplayHandler;
-            if (theImage!=null && handler!=null)			
-            {
-                ImageEventArgs iea = new ImageEventArgs( theImage );
-                handler( this, iea );
-            }
+            reDisplayImage();
         }
 
         private void LoStretch_Scroll(object sender, System.EventArgs e)
@@ -722,12 +712,7 @@ namespace Valvinex.Controls
         private void autoStretchUpDown_ValueChanged(object sender, System.EventArgs e)
         {
             CheckAutoStretch(); 
-            RedisplayImageHandler handler = this.redisplayHandler;
-            if (theImage!=null && handler!=null)			
-            {
-                ImageEventArgs iea = new ImageEventArgs( theImage );
-                handler( this, iea );
-            }
+            reDisplayImage();
         }
 
         #region Values
@@ -753,12 +738,7 @@ namespace Valvinex.Controls
             if (theImage!=null)
             {
                 theImage.Gamma = 1.0 + ((double)this.gammaUpDown.Value - 1 ) * 0.1;	
-                RedisplayImageHandler handler = this.redisplayHandler;
-                if (handler!=null)
-                {
-                    ImageEventArgs iea = new ImageEventArgs( theImage );
-                    handler( this, iea );
-                }
+                reDisplayImage();
             }
         }
 
