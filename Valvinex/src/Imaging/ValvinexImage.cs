@@ -565,7 +565,7 @@ namespace Valvinex.Imaging
             // Linear case: with loStretch 100 and hiStretch 1100 the factor is 255 / 1000, so
             // intensity 600 maps to 127.
             double lHeight = hiStretch - loStretch;
-            double max = 255.0 / lHeight;
+            double factor = 255.0 / lHeight;
             for (int i = 0; i <= MaxIntensity; i++)
             {
                 // The two tests cover every value when hiStretch equals loStretch, so the zero
@@ -579,9 +579,9 @@ namespace Valvinex.Imaging
                     // Computes 255 * t^(1/gamma) with t = (i - lo) / range. For example, gamma 2
                     // and t 0.25 give 255 * 0.5 = 127.
                     if (gamma != 1.0)
-                        convTable[i] = (uint)((Math.Exp(Math.Log((double)(i - loStretch) / lHeight) / gamma) * lHeight) * max);
+                        convTable[i] = (uint)((Math.Exp(Math.Log((i - loStretch) / lHeight) / gamma) * lHeight) * factor);
                     else
-                        convTable[i] = (uint)((double)(i - loStretch) * max);
+                        convTable[i] = (uint)((i - loStretch) * factor);
                     if (convTable[i] > 255)
                         convTable[i] = 255;
                 }
@@ -1053,10 +1053,10 @@ namespace Valvinex.Imaging
         /// </summary>
         /// <param name="fileName">string to valid filename</param>
 		/// <param name="color">write the color data or just first channel or raw data</param>
-		/// <param name="plain">0:ColorData,1:Red,2:Green,3:Blue,4:Raw</param>
+		/// <param name="plane">0:ColorData,1:Red,2:Green,3:Blue,4:Raw</param>
 		/// <param name="bitPix">Float or Integer for the file</param>
         /// <returns>0 on sucess, else error</returns>
-        unsafe int saveFitsImage(String fileName, bool color, int plain, Csfitsio.fitsBitpix bitPix)
+        unsafe int saveFitsImage(String fileName, bool color, int plane, Csfitsio.fitsBitpix bitPix)
         {
             fileName = fileName.Replace('\\', Path.DirectorySeparatorChar);
 			// refresh the observation time for single frames or when it was never set
@@ -1078,7 +1078,7 @@ namespace Valvinex.Imaging
             // The file is created first, then the image, then the keys, then the data; all keys
             // must be written before the data.
             TmpFits.CallFitsCreateFile(fileName);
-            if (color && plain == 0)
+            if (color && plane == 0)
                 TmpFits.CallFitsCreateImage(bitPix, width, height, true);
             else
                 TmpFits.CallFitsCreateImage(bitPix, width, height, false);
@@ -1131,13 +1131,13 @@ namespace Valvinex.Imaging
             // be contiguous. The data is passed as doubles and converted to bitPix by the FITS
             // library.
             int i = width * height;
-            if (color && plain == 0)
+            if (color && plane == 0)
             {
 	            TmpFits.CallFitsWriteImg(Csfitsio.fitsDataType.TDOUBLE, 1, i, tmpRed);
                 TmpFits.CallFitsWriteImg(Csfitsio.fitsDataType.TDOUBLE, 1 + i, i, tmpGreen);
                 TmpFits.CallFitsWriteImg(Csfitsio.fitsDataType.TDOUBLE, 1 + (i * 2), i, tmpBlue);
             }
-            else if (plain == 4 && hasRaw())
+            else if (plane == 4 && hasRaw())
             {
                 // Plane 4 writes the raw readout as a single mono plane.
                 raw = (double*)imageDataRaw.ToPointer();
@@ -1151,7 +1151,7 @@ namespace Valvinex.Imaging
             }
 			else
             {
-                switch (plain)
+                switch (plane)
                 {
                     case 1:
                         TmpFits.CallFitsWriteImg(Csfitsio.fitsDataType.TDOUBLE, 1, i, tmpRed);
@@ -1302,7 +1302,7 @@ namespace Valvinex.Imaging
             double* tmp1Data = null;
             double* tmpDataRaw = null;
             double* tmp1DataRaw = null;
-            double  Lum = 0;
+            double  prevDark = 0;
             double scale = 0;
 
             if (HScale != 0)
@@ -1421,15 +1421,15 @@ namespace Valvinex.Imaging
                             }
                             break;
                         case mathType.SubDark:   // Dark subtraction
-                            double TheO = tmp1Data[x - xOffset + (y - yOffset) * width];
-                            // Lum holds the dark value used at the previous pixel, and 0 means
+                            double dark = tmp1Data[x - xOffset + (y - yOffset) * width];
+                            // prevDark holds the dark value used at the previous pixel, and 0 means
                             // there is none. A pixel is subtracted normally when there is no
                             // reference, when the dark is below the reference, or when it exceeds
                             // the reference by less than half of itself. For example, with a
                             // reference of 100, a dark of 180 gives 80/180 = 0.44 and is
                             // subtracted, while a dark of 250 gives 0.6 and the pixel is replaced
-                            // from a neighbour. Lum is not reset per row.
-                            if (Lum == 0 || (TheO < Lum || (TheO - Lum) / TheO < 0.5))
+                            // from a neighbour. prevDark is not reset per row.
+                            if (prevDark == 0 || (dark < prevDark || (dark - prevDark) / dark < 0.5))
                             {
                                 // Raw frames subtract mI1's mono buffer, not mI1's raw buffer, and
                                 // only the raw buffer of this image changes. The reference becomes
@@ -1437,11 +1437,11 @@ namespace Valvinex.Imaging
                                 // used.
                                 if (hasRaw())
                                 {
-                                    tmpDataRaw[x + idx] -= TheO;
+                                    tmpDataRaw[x + idx] -= dark;
                                     if (x > 1)
-                                        Lum = tmp1Data[x - xOffset - 1 + (y - yOffset) * width];
+                                        prevDark = tmp1Data[x - xOffset - 1 + (y - yOffset) * width];
                                     else
-                                        Lum = 0;
+                                        prevDark = 0;
                                 }
                                 else if (mI1.IsColor && this.isColor)
                                 {
@@ -1449,12 +1449,12 @@ namespace Valvinex.Imaging
                                     tmpGreen[x + idx] -= tmp1Green[x - xOffset + (y - yOffset) * width];
                                     tmpBlue[x + idx] -= tmp1Blue[x - xOffset + (y - yOffset) * width];
                                     tmpData[x + idx] -= tmp1Data[x - xOffset + (y - yOffset) * width];
-                                    Lum = TheO;
+                                    prevDark = dark;
                                 }
                                 else
                                 {
-                                    tmpData[x + idx] -= TheO;
-                                    Lum = TheO;
+                                    tmpData[x + idx] -= dark;
+                                    prevDark = dark;
                                 }
                             }
                             else
@@ -1495,7 +1495,7 @@ namespace Valvinex.Imaging
                                     else
                                         tmpData[x + idx] = tmpData[x + 1 + idx] - tmp1Data[x + 1 + idx];
                                 }
-                                Lum = 0;									// hack to fix bad pixels
+                                prevDark = 0;									// hack to fix bad pixels
                             }
                             break;
                         case mathType.Sub:
@@ -1765,14 +1765,14 @@ namespace Valvinex.Imaging
                         {   // hoot mode
                             int index = x + i;
                             int mod2 = (x + 1) % 2;
-                            int mod2_0 = (int)((j + 2) % 4);
+                            int mod4 = (j + 2) % 4;
                             double val_c = 0;
                             double val_g = 0;
-                            double val_o = 0;
+                            double val_m = 0;
                             double val_y = 0;
                             int count_c = 0;
                             int count_g = 0;
-                            int count_o = 0;
+                            int count_m = 0;
                             int count_y = 0;
 
                             int otherIdx;
@@ -1794,7 +1794,7 @@ namespace Valvinex.Imaging
                                     {
                                     }
                                     else 
-                                    switch (pixColPos[mod2_0, mod2, zz])
+                                    switch (pixColPos[mod4, mod2, zz])
                                     { // Add the values of each subpixel type 
                                         case pixCol.Cy:  // Cyan
                                             val_c += tmpRaw[otherIdx];
@@ -1805,8 +1805,8 @@ namespace Valvinex.Imaging
                                             count_g++;
                                             break;
                                         case pixCol.Mg:  // Magenta
-                                            val_o += tmpRaw[otherIdx];
-                                            count_o++;
+                                            val_m += tmpRaw[otherIdx];
+                                            count_m++;
                                             break;
                                         case pixCol.Ye:  // Yellow
                                             val_y += tmpRaw[otherIdx];
@@ -1818,10 +1818,10 @@ namespace Valvinex.Imaging
 
                             // normalize
                             val_c /= count_c; val_g /= count_g; 
-                            val_o /= count_o; val_y /= count_y;
+                            val_m /= count_m; val_y /= count_y;
 
                             // sum the conjugates
-                            double val_lum = val_o + val_y + val_g + val_c;
+                            double val_lum = val_m + val_y + val_g + val_c;
 
                             // back out each sensor value
                             if (colorBalNextImage)
@@ -2208,10 +2208,9 @@ namespace Valvinex.Imaging
         #endregion
         public void getFITSParameters(Csfitsio fits)
         {
-            long n = 0;
             // Leaves an empty, non-null card list, so header() prints the FITS heading with no
             // cards.
-            mHeaderCards = new String[n];
+            mHeaderCards = new String[0];
         }
     }
 }
