@@ -101,14 +101,13 @@ namespace Valvinex.Imaging
             }
             lastCheckSum = checkSum;
 
-            int maxVal = (int)image.MaxIntensity;
 
             lastImage = image;
             lastROI = roi;
 
             // Pixel data is read as doubles, row offset = y*Pitch, so Pitch is counted in
             // elements, not bytes.
-            double* myPointerD = (double*)((IntPtr)image.ImageData).ToPointer();
+            double* myPointerD = (double*)image.ImageData.ToPointer();
 
             threshold = 0.0;
 
@@ -197,7 +196,7 @@ namespace Valvinex.Imaging
 
                 // Quality is the peak-minus-background at the centre pixel as a percent of the
                 // image's maximum intensity.
-                quality = (int)((Math.Abs((double)myPointerD[(int)centX + (int)centY * image.Pitch] - threshold) / (double)image.MaxIntensity) * 100.0);
+                quality = (int)((Math.Abs(myPointerD[(int)centX + (int)centY * image.Pitch] - threshold) / image.MaxIntensity) * 100.0);
 
             }
             else

@@ -350,8 +350,7 @@ namespace Valvinex.Imaging {
 				combineImage.theStats.numStacked = imageCount;
 
 				if ( statusHandler != null ) {
-					double qual = iQual * 100;
-					statusHandler(qual.ToString("0") + "% " + imageCount.ToString() + " Added");
+					statusHandler((iQual * 100).ToString("0") + "% " + imageCount.ToString() + " Added");
 				}
 				// The caller's image is replaced with the combined image when the frame is
 				// stacked, or with null when it is skipped.
@@ -359,8 +358,7 @@ namespace Valvinex.Imaging {
 			}
 			else {
 				if ( statusHandler != null ) {
-					double qual = iQual * 100;
-					statusHandler(qual.ToString("0") + "% " + imageCount.ToString() + " Skipped");
+					statusHandler((iQual * 100).ToString("0") + "% " + imageCount.ToString() + " Skipped");
 				}
 				image = null;
 			}
@@ -642,9 +640,6 @@ namespace Valvinex.Imaging {
 			double* procImageRed = null;
 			double* procImageGreen = null;
 			double* procImageBlue = null;
-			double* spaceImageRed = null;
-			double* spaceImageGreen = null;
-			double* spaceImageBlue = null;
 
 			double* inImageRed = null;
 			double* inImageGreen = null;
@@ -756,7 +751,7 @@ namespace Valvinex.Imaging {
 									DAREA = DAREA / DAREAT;
 									NHIT = NHIT + 1;
 
-									double sour = spaceImageWei[spaceIndex];
+									double oldWei = spaceImageWei[spaceIndex];
 									double newData = inImage[pixel] * DJACB;
 									double newRed = 0;
 									double newGreen = 0;
@@ -770,7 +765,7 @@ namespace Valvinex.Imaging {
 
 									// Calculate running average of the new data as being added to the combining
 									// image
-									if ( sour == 0 ) {
+									if ( oldWei == 0 ) {
 										spaceImage[spaceIndex] = newData;
 										spaceImageWei[spaceIndex] = DAREA;
 										if ( imageIn.IsColor ) {
@@ -780,13 +775,13 @@ namespace Valvinex.Imaging {
 										}
 									}
 									else {
-										spaceImage[spaceIndex] = (spaceImage[spaceIndex] * sour + DAREA * newData) / (sour + DAREA);
-										spaceImageWei[spaceIndex] = sour + DAREA;
+										spaceImage[spaceIndex] = (spaceImage[spaceIndex] * oldWei + DAREA * newData) / (oldWei + DAREA);
+										spaceImageWei[spaceIndex] = oldWei + DAREA;
 										if ( imageIn.IsColor ) {
 
-											procImageRed[spaceIndex] = (procImageRed[spaceIndex] * sour + DAREA * newRed) / (sour + DAREA);
-											procImageGreen[spaceIndex] = (procImageGreen[spaceIndex] * sour + DAREA * newGreen) / (sour + DAREA);
-											procImageBlue[spaceIndex] = (procImageBlue[spaceIndex] * sour + DAREA * newBlue) / (sour + DAREA);
+											procImageRed[spaceIndex] = (procImageRed[spaceIndex] * oldWei + DAREA * newRed) / (oldWei + DAREA);
+											procImageGreen[spaceIndex] = (procImageGreen[spaceIndex] * oldWei + DAREA * newGreen) / (oldWei + DAREA);
+											procImageBlue[spaceIndex] = (procImageBlue[spaceIndex] * oldWei + DAREA * newBlue) / (oldWei + DAREA);
 										}
 									}
 								}

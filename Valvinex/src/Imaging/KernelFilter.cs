@@ -128,7 +128,7 @@ namespace Valvinex.Imaging
 				// If we haven't intialize the copy buffer we'll need to now,
 				// and also initialize the adjPix array. 
 				//
-				if (iCopy == null || iCopy.Width != (int) image.Width || iCopy.Height != (int) image.Height) 
+				if (iCopy == null || iCopy.Width != image.Width || iCopy.Height != image.Height) 
 				{
 					iCopy = new ValvinexImage(image.Width, image.Height, image.Pitch);
 					iCopy.MaxIntensity = image.MaxIntensity;
@@ -173,35 +173,35 @@ namespace Valvinex.Imaging
 					copyB = (double *) iCopy.ImageDataBlue.ToPointer();
 				}
 
-				int x, y, col;
+				int row, rowStart, col;
 
-				for (x = 0 ; x < (int) image.Height ; x++)
+				for (row = 0 ; row < image.Height ; row++)
 				{
-					y = x * (int) image.Width;
-					for (col = 0 ; col < (int) image.Width ; col++)
+					rowStart = row * image.Width;
+					for (col = 0 ; col < image.Width ; col++)
 					{
 						// Skipping the outer row and column keeps every neighbour offset in adjPix
 						// inside the buffer; an interior pixel reaches at most one row and one
 						// column away.
-						if (x == 0 || x == image.Height-1 || col == 0 || col == image.Width-1)
+						if (row == 0 || row == image.Height-1 || col == 0 || col == image.Width-1)
 						{
 							// On the border!! Just move mono & color values over.
 							//
-							copyImagArr[col + y] = imagArr[col + y];
+							copyImagArr[col + rowStart] = imagArr[col + rowStart];
 							if (image.IsColor) 
 							{
-								copyR[col + y] = rImagArr[col + y];
-								copyG[col + y] = gImagArr[col + y];
-								copyB[col + y] = bImagArr[col + y];
+								copyR[col + rowStart] = rImagArr[col + rowStart];
+								copyG[col + rowStart] = gImagArr[col + rowStart];
+								copyB[col + rowStart] = bImagArr[col + rowStart];
 							}
 							continue;
 						}
-						copyImagArr[col + y] = weightedSum(col + y, imagArr);
+						copyImagArr[col + rowStart] = weightedSum(col + rowStart, imagArr);
 						if (image.IsColor) 
 						{
-							copyR[col + y] = weightedSum(col + y, rImagArr);
-							copyG[col + y] = weightedSum(col + y, gImagArr);
-							copyB[col + y] = weightedSum(col + y, bImagArr);
+							copyR[col + rowStart] = weightedSum(col + rowStart, rImagArr);
+							copyG[col + rowStart] = weightedSum(col + rowStart, gImagArr);
+							copyB[col + rowStart] = weightedSum(col + rowStart, bImagArr);
 						}
 					}
 				}

@@ -214,8 +214,7 @@ namespace Valvinex.Imaging
 					displayImage.Gamma = image.Gamma;
 					if( OnStatus != null )
 					{
-                        double _iQual = iQual * 100;
-						OnStatus(_iQual.ToString("0") + "% " + imageCount.ToString() + " Added");
+						OnStatus((iQual * 100).ToString("0") + "% " + imageCount.ToString() + " Added");
 					}
 					// In eval-only mode the caller keeps its own frame while the stack still
 					// accumulates.
@@ -226,8 +225,7 @@ namespace Valvinex.Imaging
 				{
 					if( OnStatus != null )
 					{
-                        double _iQual = iQual * 100;
-						OnStatus(_iQual.ToString("0") + "% " + imageCount.ToString() + " Skipped");
+						OnStatus((iQual * 100).ToString("0") + "% " + imageCount.ToString() + " Skipped");
 					}
 					image = null;
 				}

@@ -69,7 +69,7 @@ namespace Valvinex.Imaging
 			if( image != null )
 			{
 				// Pixels are read from the doubles as whole numbers, in rows of image.Pitch elements.
-				double* pPixel = (double*)((IntPtr)image.ImageData).ToPointer();
+				double* pPixel = (double*)image.ImageData.ToPointer();
 
 				double total = 0.0;
 			

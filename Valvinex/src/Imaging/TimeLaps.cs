@@ -84,7 +84,7 @@ namespace Valvinex.Imaging
 					{
 						if( OnStatus != null )
 						{
-							TimeSpan stringTimeLeft = FrameEndTime - DateTime.Now;
+							TimeSpan timeLeft = FrameEndTime - DateTime.Now;
 							TimeSpan totalTimeLeft;
 							// With no total limit this shows the elapsed time, not the remaining
 							// time; only minutes and seconds are shown, so hours are dropped.
@@ -93,8 +93,8 @@ namespace Valvinex.Imaging
 							else
 								totalTimeLeft = TotalEndTime - DateTime.Now;
 							OnStatus(string.Format("Time Laps\nImaging {0}:{1}\nTotal   {2}:{3}",
-								stringTimeLeft.Minutes.ToString("00"),
-								stringTimeLeft.Seconds.ToString("00"),
+								timeLeft.Minutes.ToString("00"),
+								timeLeft.Seconds.ToString("00"),
 								totalTimeLeft.Minutes.ToString("00"),
 								totalTimeLeft.Seconds.ToString("00")));
 						}
@@ -129,15 +129,15 @@ namespace Valvinex.Imaging
 						image = null;
 						if( OnStatus != null )
 						{
-							TimeSpan stringTimeLeft = WaitEndTime - DateTime.Now;
+							TimeSpan timeLeft = WaitEndTime - DateTime.Now;
 							TimeSpan totalTimeLeft;
 							if( TotalEndTime == DateTime.MinValue )
 								totalTimeLeft = DateTime.Now - StartTime;
 							else
 								totalTimeLeft = TotalEndTime - DateTime.Now;
 							OnStatus(string.Format("Time Laps\nWaiting {0}:{1}\nTotal   {2}:{3}",
-								stringTimeLeft.Minutes.ToString("00"),
-								stringTimeLeft.Seconds.ToString("00"),
+								timeLeft.Minutes.ToString("00"),
+								timeLeft.Seconds.ToString("00"),
 								totalTimeLeft.Minutes.ToString("00"),
 								totalTimeLeft.Seconds.ToString("00")));
 						}
