@@ -73,15 +73,15 @@ namespace Valvinex.Imager
 			int* max);
 
 
-		AImager.StatusHandler ae;
+		AImager.StatusHandler statusHandler;
 		public override event AImager.StatusHandler OnStatus
 		{
 			[System.Runtime.CompilerServices.MethodImpl(
 				System.Runtime.CompilerServices.MethodImplOptions.Synchronized )]
-			add{ ae += value; }
+			add{ statusHandler += value; }
 			[System.Runtime.CompilerServices.MethodImpl(
 				System.Runtime.CompilerServices.MethodImplOptions.Synchronized )]
-			remove{ ae -= value; }
+			remove{ statusHandler -= value; }
 		}
 
 
@@ -424,7 +424,7 @@ namespace Valvinex.Imager
                             if (skipImage > 0 && currentImage[cI].CheckSum() != lastImage)
                                 skipImage--;
                         }
-                        lastImage = (int)currentImage[cI].CheckSum();
+                        lastImage = currentImage[cI].CheckSum();
                         Valvinex.Imaging.ValvinexImage image = currentImage[cI];
                         image.LoStretch = loStretch;
                         image.HiStretch = hiStretch;

@@ -202,10 +202,10 @@ namespace Valvinex.Imager
                 if (abortable)
                 {
                     // The live flag is saved first, because AbortImaging clears it.
-                    bool definedlive = live;
+                    bool wasLive = live;
                     AbortImaging();
                     SetDSIModes();
-                    if (definedlive)
+                    if (wasLive)
                         BeginImaging(true);
                 }
                 else
@@ -414,11 +414,11 @@ namespace Valvinex.Imager
                     //
                     // See if there are any imagers present
                     //
-                    string[] its = Util.GetDeviceNames();
+                    string[] deviceNames = Util.GetDeviceNames();
                     //
                     // None! return an error
                     // 
-                    if (its.Length == 0)
+                    if (deviceNames.Length == 0)
                     {
                         return ErrorCode.ImagerError;
                     }
@@ -427,7 +427,7 @@ namespace Valvinex.Imager
                     //
                     if (ImagerName == "0")
                     {
-                        dsi = new DsiDevice(its[0], false);
+                        dsi = new DsiDevice(deviceNames[0], false);
                     }
                     else
                     {
@@ -601,17 +601,17 @@ namespace Valvinex.Imager
         /// </summary>
         private string getString(int offset, int length)
         {
-            byte[] serNum = new byte[length];
-            serNum = dsi.GetEepromData(offset, length);
-            if ((serNum[0] == 255) || (serNum[1] == 255) || (serNum[2] == 255))
+            byte[] data = new byte[length];
+            data = dsi.GetEepromData(offset, length);
+            if ((data[0] == 255) || (data[1] == 255) || (data[2] == 255))
             {
                 return ("None");
             }
             // The stored length is used without checking it against the slot size.
-            char[] sDat = new char[serNum[0]];
-            for (int i = 0; i < serNum[0]; i++)
+            char[] sDat = new char[data[0]];
+            for (int i = 0; i < data[0]; i++)
             {
-                sDat[i] = (char)serNum[i + 1];
+                sDat[i] = (char)data[i + 1];
             }
             return (new string(sDat));
         }
@@ -623,16 +623,16 @@ namespace Valvinex.Imager
             {
                 sDat = sDat.Substring(0, length - 1);
             }
-            byte[] serNum = new byte[sDat.Length + 1];
+            byte[] data = new byte[sDat.Length + 1];
             //
-            serNum[0] = (byte)sDat.Length;
+            data[0] = (byte)sDat.Length;
             for (int i = 0; i < sDat.Length; i++)
             {
                 // Each char is truncated to one byte, so only 8-bit characters survive a round
                 // trip.
-                serNum[i + 1] = (byte)sDat[i];
+                data[i + 1] = (byte)sDat[i];
             }
-            dsi.SetEepromData(serNum, offset);
+            dsi.SetEepromData(data, offset);
         }
         //
         // Set/Get expLimReadoutSpeed
@@ -708,9 +708,9 @@ namespace Valvinex.Imager
                 if (forceNormalSpeed)
                 {
                     dsi.ReadoutSpeed = DsiReadoutSpeed.NormalSpeed;
-                    // With forced normal speed, the readout delay is ccdLength, which is 20.
+                    // With forced normal speed, the readout delay is 20.
                     // Otherwise it is 7.
-                    dsi.NormalModeReadoutDelay = (ushort)ccdLength;
+                    dsi.NormalModeReadoutDelay = 20;
                 }
                 else if (exposureTime < expLimReadoutSpeed)
                 {
@@ -719,7 +719,7 @@ namespace Valvinex.Imager
                 else
                 {
                     dsi.ReadoutSpeed = DsiReadoutSpeed.NormalSpeed;
-                    dsi.NormalModeReadoutDelay = (ushort)7;
+                    dsi.NormalModeReadoutDelay = 7;
                 }
 
                 // Each threshold is in seconds. Exposures below the limit use the faster or
@@ -733,7 +733,7 @@ namespace Valvinex.Imager
                     dsi.ReadoutMode = DsiReadoutMode.InterTimeExposureMode;
                     if (forceNormalSpeed)
                     {
-                        dsi.NormalModeReadoutDelay = (ushort)ccdLength;
+                        dsi.NormalModeReadoutDelay = 20;
                     }
                 }
                 if (exposureTime < expLimVDDMode)
@@ -791,8 +791,8 @@ namespace Valvinex.Imager
                             currentImage[1] = new ValvinexImage(dim,nChPLn,dim);
                             lastImage = 0;
                             cI = 0;
-                            loStretch = (double)0.0;
-                            hiStretch = (double)65535.0;
+                            loStretch = 0.0;
+                            hiStretch = 65535.0;
                             gamma = 1.0;
                         }
                         //
@@ -806,7 +806,7 @@ namespace Valvinex.Imager
                             strchImg = new ValvinexImage(yDim, nChPLn, yDim);
                         }
                         ValvinexImage nextImage = strchImg;
-                        nextImage.MaxIntensity = (double)65535.0;
+                        nextImage.MaxIntensity = 65535.0;
                         nextImage.ConvFromDSI(pImageArray,pLineArray,cols,rows,hOffset,vOffset,isColor);
                         nextImage.theStats.Exposure = exposureTime;
                         nextImage.theStats.numStacked = 1;
