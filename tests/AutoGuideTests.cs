@@ -127,7 +127,7 @@ namespace Valvinex.Tests
 		}
 
 		[Fact]
-		public void InitProcessWaitsForConnectedScope()
+		public void InitProcessRefusesWithoutAConnectedScope()
 		{
 			Sky s = new Sky();
 			Assert.Equal(1, s.Ag.InitProcess());

@@ -187,7 +187,7 @@ namespace Valvinex.Tests
 				Assert.Equal("Live", l.Get<TabControl>("images").SelectedTab.Text);
 				HistogramDisplay hist = l.Get<HistogramDisplay>("histogramDisplay");
 				// A press on the limits turns auto contrast off; the frames then show in 0..20.
-				((CheckBox)hist.Controls["LogCheckbox"]).Checked = false;
+				((CheckBox)hist.Controls["AutoStretchCheckbox"]).Checked = false;
 				((NumericUpDown)hist.Controls["Maximum"]).Value = 20;
 				FileImager f = l.Files(Frames("live", 2, 40, 30, 4, 0));
 				l.Play(f);

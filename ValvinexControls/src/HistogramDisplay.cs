@@ -48,7 +48,7 @@ namespace Valvinex.Controls
         private System.Windows.Forms.TrackBar LoStretch;
         private System.Windows.Forms.TrackBar HiStretch;
         private System.Windows.Forms.Panel histogramPanel;
-        private System.Windows.Forms.CheckBox LogCheckbox;
+        private System.Windows.Forms.CheckBox AutoStretchCheckbox;
         private int theMax = 0;
         private int theMin = 0;
         private System.Windows.Forms.Label MaxIntensity;
@@ -106,7 +106,7 @@ namespace Valvinex.Controls
             LoStretch.Scroll += new System.EventHandler(this.trackBar_Scroll);
             // Both sliders share one handler, which checks the sender to tell low from high.
             HiStretch.Scroll += new System.EventHandler(this.trackBar_Scroll);
-            LogCheckbox.CheckedChanged +=new EventHandler(this.CheckChangedHandler);
+            AutoStretchCheckbox.CheckedChanged +=new EventHandler(this.CheckChangedHandler);
             // The high limit starts at the slider's top value so that a fresh control shows no
             // clipping at the bright end.
             this.HiStretch.Value = HiStretchNum = this.HiStretch.Maximum;
@@ -188,7 +188,7 @@ namespace Valvinex.Controls
             this.LoStretch = new System.Windows.Forms.TrackBar();
             this.HiStretch = new System.Windows.Forms.TrackBar();
             this.histogramPanel = new System.Windows.Forms.Panel();
-            this.LogCheckbox = new System.Windows.Forms.CheckBox();
+            this.AutoStretchCheckbox = new System.Windows.Forms.CheckBox();
             this.MaxIntensity = new System.Windows.Forms.Label();
             this.Minimum = new System.Windows.Forms.NumericUpDown();
             this.Maximum = new System.Windows.Forms.NumericUpDown();
@@ -257,17 +257,17 @@ namespace Valvinex.Controls
             this.histogramPanel.Size = new System.Drawing.Size(120, 72);
             this.histogramPanel.TabIndex = 7;
             // 
-            // LogCheckbox
+            // AutoStretchCheckbox
             // 
-            this.LogCheckbox.Checked = true;
-            this.LogCheckbox.CheckState = System.Windows.Forms.CheckState.Checked;
-            this.LogCheckbox.Location = new System.Drawing.Point(8, 176);
-            this.LogCheckbox.Name = "LogCheckbox";
-            this.LogCheckbox.Size = new System.Drawing.Size(72, 32);
-            this.LogCheckbox.TabIndex = 8;
-            this.LogCheckbox.Text = "Auto Contrast";
-            this.LogCheckbox.TextAlign = System.Drawing.ContentAlignment.BottomLeft;
-            this.LogCheckbox.CheckedChanged += new System.EventHandler(this.LogCheckbox_CheckedChanged);
+            this.AutoStretchCheckbox.Checked = true;
+            this.AutoStretchCheckbox.CheckState = System.Windows.Forms.CheckState.Checked;
+            this.AutoStretchCheckbox.Location = new System.Drawing.Point(8, 176);
+            this.AutoStretchCheckbox.Name = "AutoStretchCheckbox";
+            this.AutoStretchCheckbox.Size = new System.Drawing.Size(72, 32);
+            this.AutoStretchCheckbox.TabIndex = 8;
+            this.AutoStretchCheckbox.Text = "Auto Contrast";
+            this.AutoStretchCheckbox.TextAlign = System.Drawing.ContentAlignment.BottomLeft;
+            this.AutoStretchCheckbox.CheckedChanged += new System.EventHandler(this.AutoStretchCheckbox_CheckedChanged);
             // 
             // MaxIntensity
             // 
@@ -383,7 +383,7 @@ namespace Valvinex.Controls
             this.Controls.Add(this.Maximum);
             this.Controls.Add(this.Minimum);
             this.Controls.Add(this.MaxIntensity);
-            this.Controls.Add(this.LogCheckbox);
+            this.Controls.Add(this.AutoStretchCheckbox);
             this.Controls.Add(this.histogramPanel);
             this.Controls.Add(this.HiStretch);
             this.Controls.Add(this.LoStretch);
@@ -531,7 +531,7 @@ namespace Valvinex.Controls
         /// </summary>
         protected void CheckAutoStretch()
         {
-            if (this.LogCheckbox.Checked && this.theImage != null)
+            if (this.AutoStretchCheckbox.Checked && this.theImage != null)
             {
                 double range = histoBoy.MaxMonoTableValue-histoBoy.MinMonoTableValue;
                 if (autoStretchUpDown.Value <= 5)
@@ -698,7 +698,7 @@ namespace Valvinex.Controls
             Invalidate(false);
         }
 
-        private void LogCheckbox_CheckedChanged(object sender, System.EventArgs e)
+        private void AutoStretchCheckbox_CheckedChanged(object sender, System.EventArgs e)
         {
             CheckAutoStretch();
             reDisplayImage();
@@ -743,12 +743,12 @@ namespace Valvinex.Controls
         }
 
         /// <summary>
-        /// Unchecking fires LogCheckbox_CheckedChanged, which then finds auto contrast off and only
+        /// Unchecking fires AutoStretchCheckbox_CheckedChanged, which then finds auto contrast off and only
         /// redisplays.
         /// </summary>
         private void CancelAutoStretch(object sender, MouseEventArgs e)
         {
-            this.LogCheckbox.Checked = false;
+            this.AutoStretchCheckbox.Checked = false;
         }
     }
 }

@@ -255,8 +255,7 @@ namespace Valvinex.Imaging
 					// preview box at (10,20) of size 50x40 selects image pixels (40,80) of size
 					// 200x160.
 					Rectangle rect = new Rectangle((int) (pvwROI.XMin * this.windowScale), (int) (this.pvwROI.YMin * this.windowScale), (int) (this.pvwROI.XSize * this.windowScale), (int) (this.pvwROI.YSize * this.windowScale));
-					GraphicsUnit pixel = GraphicsUnit.Pixel;
-					grfx.DrawImage(this.livePictureBox.Image, destPara, rect, pixel);
+					grfx.DrawImage(this.livePictureBox.Image, destPara, rect, GraphicsUnit.Pixel);
 				}
 				else
 				{
@@ -277,13 +276,13 @@ namespace Valvinex.Imaging
 			if(this.m_Cent!=null) 
 			{
 				DrawCent(grfx,this.curROI, this.m_Cent);
-				string stat=string.Format("1st Qual : {0}%",((Centroid)this.m_Cent).Quality);
+				string stat=string.Format("1st Qual : {0}%",this.m_Cent.Quality);
 				if(this.m_Cent2!=null) 
 				{
 					DrawCent(grfx, this.curROI2, this.m_Cent2);
-					grfx.DrawLine(Pens.Turquoise,(float)((Centroid)this.m_Cent).XCentroid,(float)((Centroid)this.m_Cent).YCentroid,
-						(float)((Centroid)this.m_Cent2).XCentroid,(float)((Centroid)this.m_Cent2).YCentroid);
-					stat=string.Format("{0}      2nd Qual : {1}%",stat,((Centroid)this.m_Cent2).Quality);
+					grfx.DrawLine(Pens.Turquoise,(float)this.m_Cent.XCentroid,(float)this.m_Cent.YCentroid,
+						(float)this.m_Cent2.XCentroid,(float)this.m_Cent2.YCentroid);
+					stat=string.Format("{0}      2nd Qual : {1}%",stat,this.m_Cent2.Quality);
 
 				}
 				else 
@@ -336,8 +335,7 @@ namespace Valvinex.Imaging
 					// previewWindow must be set whenever pvwROI is non-null.
 					this.windowScale = (double)this.CurrentPictureBox.Image.Width / this.previewWindow.ClientSize.Width;
 					Rectangle rect = new Rectangle((int) (pvwROI.XMin * this.windowScale), (int) (this.pvwROI.YMin * this.windowScale), (int) (this.pvwROI.XSize * this.windowScale), (int) (this.pvwROI.YSize * this.windowScale));
-					GraphicsUnit pixel = GraphicsUnit.Pixel;
-					grfx.DrawImage(this.CurrentPictureBox.Image, destPara, rect, pixel);
+					grfx.DrawImage(this.CurrentPictureBox.Image, destPara, rect, GraphicsUnit.Pixel);
 				}
 				else
 				{
@@ -376,11 +374,11 @@ namespace Valvinex.Imaging
 				grfx.Dispose();
 				this.bBlocking = false;
 				this.bValidBox = true;
-				int num = 5;
+				int minBoxSize = 5;
 				// A box counts only when it is more than 5 pixels in each direction and its
 				// top-left lies inside the image (640x480 when no frame has arrived yet). Anything
 				// else, including a plain click, clears both tracking regions.
-				if (((rectBox.Width > num) && ( rectBox.Height > num)) && (( rectBox.Top < ((this.currentImage != null) ? this.currentImage.Height : 480)) && (rectBox.Left < ((this.currentImage != null) ? this.currentImage.Width : 640))) )
+				if (((rectBox.Width > minBoxSize) && ( rectBox.Height > minBoxSize)) && (( rectBox.Top < ((this.currentImage != null) ? this.currentImage.Height : 480)) && (rectBox.Left < ((this.currentImage != null) ? this.currentImage.Width : 640))) )
 				{
 					// The first valid box becomes the main region. Each later box replaces the
 					// second region, and the main one stays as it is.
@@ -510,16 +508,16 @@ namespace Valvinex.Imaging
 		/// Perform track and star selection algorithms
 		/// </summary>
 		
-		public void ImageHandler(object iTech, ImageEventArgs imageRef)
+		public void ImageHandler(object sender, ImageEventArgs e)
 		{
-			if ((imageRef != null) && (imageRef.theImage != null))
+			if ((e != null) && (e.theImage != null))
 			{
 				lock (this)
 				{
 					//Do image evaluation
 					//First get the best center position based on error function
 					
-					this.currentImage= lastImage = imageRef.theImage;
+					this.currentImage= lastImage = e.theImage;
 					
 					if ((this.m_Cent != null) && (this.curROI!= null))
 					{
