@@ -393,7 +393,7 @@ namespace Valvinex.Tests
 		{
 			using (Lan l = new Lan())
 			{
-				string[] f = Frames("drizzleguide", 10, 60, 50, 0, 0);
+				string[] f = Frames("drizzleguide", 10, 60, 50, 1, 1);
 				FileImager fi = l.Files(f[0]);
 				l.Play(fi);
 				Box(l.Im, false, 48, 38, 72, 62);
@@ -404,6 +404,8 @@ namespace Valvinex.Tests
 				Assert.True(tc.Tracking);
 				l.Play(fi, f);
 				Assert.EndsWith("Added", l.F.Text);
+				// The guider measures the camera frame, not Drizzle's canvas: the box stays on the star.
+				Centred(l.Im.MainROI, 69, 59);
 			}
 		}
 

@@ -70,7 +70,7 @@ namespace Valvinex.Tests
 		}
 
 		[Fact]
-		public unsafe void StatsReadSwappedBytesThroughout()
+		public unsafe void StatsReadSwappedBytesAndPixelsBelowZero()
 		{
 			// 256 and 768 are 1 and 3 with their two bytes swapped.
 			ValvinexImage im = new ValvinexImage(4, 2, 4);
@@ -81,6 +81,12 @@ namespace Valvinex.Tests
 			st.ProcessImage(ref im, null);
 			Assert.Equal(new double[] { 3, 1, 2 }, new double[] { st.MaxValue, st.MinValue, st.Avg });
 			Assert.Equal(Math.Sqrt(8 / 7.0), st.StdDev, 9);
+			// Dark subtraction leaves pixels below zero; they count as they are.
+			im.ByteSwap = false;
+			for (int i = 0; i < 8; i++)
+				((double*)im.ImageData.ToPointer())[i] = i < 2 ? -5 : 10;
+			st.ProcessImage(ref im, null);
+			Assert.Equal(new double[] { 10, -5, 6.25 }, new double[] { st.MaxValue, st.MinValue, st.Avg });
 		}
 
 		[Fact]

@@ -130,7 +130,15 @@ namespace LANRITOR
 				AutoTracker.Roi = ImageManager.MainROI;
 				if (AutoTracker.InitProcess() == 0)
 				{
-					ImageManager.preProcAdd(AutoTracker);
+					// The guider goes ahead of a Drizzle or Stack already running, so it measures the
+					// camera frame and not the combined canvas they hand on.
+					lock (ImageManager)
+					{
+						if (ImageManager.ThePreImageProcessorList == null)
+							ImageManager.preProcAdd(AutoTracker);
+						else
+							ImageManager.ThePreImageProcessorList.Insert(0, AutoTracker);
+					}
 					tracking = true;
 				}
 				else

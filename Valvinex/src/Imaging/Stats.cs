@@ -83,7 +83,7 @@ namespace Valvinex.Imaging
 				maxValue = 0;
 				minValue = 65535;
 			
-				UInt32 value;
+				long value;
 				int yPitch;
 				for( int y=Roi.YMin;y<Roi.YMax;y++ )
 				{
@@ -97,7 +97,7 @@ namespace Valvinex.Imaging
 							if( image.ByteSwap == true )
 								value = (UInt32)((((UInt16)pPixel[x+yPitch]) & 0xFF) << 8 | ((((UInt16)pPixel[x+yPitch]) & 0xFF00) >> 8));
 							else
-								value = (UInt32)pPixel[x+yPitch];
+								value = (long)pPixel[x+yPitch];
 							if( value > maxValue )
 								maxValue = (int)value;
 							if( value < minValue )
@@ -122,7 +122,7 @@ namespace Valvinex.Imaging
 								
 							}
 							else
-								value = (UInt32)pPixel[x+yPitch];
+								value = (long)pPixel[x+yPitch];
 							totalSum +=Math.Pow(value - total,2);
 						}
 					}
